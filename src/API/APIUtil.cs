@@ -1,0 +1,196 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Windows;
+using SolvaRen.Util;
+
+namespace SolvaRen.API
+{
+    class APIUtil
+    {
+        public static CookieContainer coockie = null;
+        public static String comUrl = "http://service.example/api";
+
+        public static JObject userInfo;
+        public static String token;
+        public static JObject pushSearchOrderLog(int num, string company, string content, string flagNum)
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("order_num", num);
+            jsonData.Add("company", company);
+            jsonData.Add("note", content);
+            jsonData.Add("flagNum", flagNum);
+            return JsonUrl(comUrl + "/pushSearchOrderLog", "POST", jsonData, getCookie());
+        }
+        public static JObject register(string code,string phone,string password)
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("password", password);
+            jsonData.Add("code", code);
+            return JsonUrl(comUrl + "/register", "POST", jsonData, getCookie());
+        }
+        public static JObject forget(string code, string phone, string password)
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("password", password);
+            jsonData.Add("code", code);
+            return JsonUrl(comUrl + "/forget", "POST", jsonData, getCookie());
+        }
+        public static JObject registerPhoneCode(string phone)
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("phone", phone);
+            return JsonUrl(comUrl + "/sendPhoneCodeRegister", "POST", jsonData, getCookie());
+        }
+        public static JObject forgetPhoneCode(string phone)
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("phone", phone);
+            return JsonUrl(comUrl + "/sendPhoneCodeForget", "POST", jsonData, getCookie());
+        }
+        public static  void loginOut()
+        {
+             JObject res = JsonUrl(comUrl + "/loginOut", "POST", null, getCookie());
+        }
+        public static bool getUserInfo()
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("token", token);
+            JObject res = JsonUrl(comUrl + "/getUserInfo", "POST", jsonData, getCookie());
+             bool success = true;
+            if (!(bool)res["success"])
+            {
+                MessageBox.Show((res["message"]).ToString(), "提示");
+                success = false;
+            }
+            else
+            {
+                userInfo = (JObject)res["data"];
+                Util.Common.userPhone = userInfo["phone"].ToString();
+            }
+            if (!success)
+            {
+                Util.Common.login = false;
+                Util.Common.needUpdateRate = false;
+                coockie = null;
+                APIUtil.loginOut();
+                return false;
+            }
+            else
+            {
+                return true;
+            }
+        }
+        public static string AliState()
+        {
+            JObject res = JsonUrl(comUrl + "/geAliAPIState", "POST", null, getCookie());
+            if (!(bool)res["success"])
+            {
+                return "";
+            }
+            else
+            {
+               return (string)res["data"]["state"];
+            }
+        }
+        public static JObject getVipMenu()
+        {
+            JObject res = JsonUrl(comUrl + "/getVipMenu", "POST", null, getCookie());
+            return res;
+        }
+        public static string getConfigKeyRemark(string key)
+        {
+            JObject res = JsonUrl(comUrl + "/getConfigVal/"+key, "POST", null, getCookie());
+            if (!(bool)res["success"])
+            {
+                return "";
+            }
+            else
+            {
+                return (string)res["data"]["remark"];
+            }
+        }
+        public static JObject getVipOrder()
+        {
+            JObject res = JsonUrl(comUrl + "/getVipOrder", "POST", null, getCookie());
+            return res;
+        }
+        public static bool getZhuZhuYunKey()
+        {
+            JObject res = JsonUrl(comUrl + "/getZhuZhuYunKey", "POST", null, getCookie());
+            if (!(bool)res["success"])
+            {
+                return false;
+            }
+            else
+            {
+                Common.ZHUZHUYUN_APPPID = (string)res["data"]["appid"];
+                Common.ZHUZHUYUN_OUTERID = (string)res["data"]["outerid"];
+                return true;
+            }
+        }
+        public static JObject vipPay(string type, string vipId, string pirce)
+        {
+            JObject res = JsonUrl(comUrl + "/vipPay/"+type+"/"+vipId+"/"+pirce, "POST", null, getCookie());
+            return res;
+        }
+
+        public static JObject login(string phone, string password)
+        {
+            JObject jsonData = new JObject();
+            jsonData.Add("phone", phone);
+            jsonData.Add("password", password);
+            return JsonUrl(comUrl + "/login", "POST", jsonData, getCookie());
+        }
+        public static CookieContainer getCookie()
+        {
+            if (coockie == null)
+            {
+                coockie = new System.Net.CookieContainer();
+            }
+            return coockie;
+        }
+        public static JObject JsonUrl(string url, string type, JObject jsonData, CookieContainer cookie)
+        {
+            string result = "";
+
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url); request.Method = type;
+            if (cookie != null)
+                request.CookieContainer = cookie;
+            request.Timeout = 10000;
+            request.ContentType = "application/json";
+            try
+            {
+                if (jsonData!=null)
+                {
+                    byte[] payload = UTF8Encoding.UTF8.GetBytes(jsonData.ToString());
+                    request.ContentLength = payload.Length;
+                    using (Stream writer = request.GetRequestStream())
+                    {
+                        writer.Write(payload, 0, payload.Length);
+                        writer.Close();
+                    }
+                }
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                Stream s = response.GetResponseStream();
+                using (StreamReader sr = new StreamReader(s, UTF8Encoding.UTF8))
+                {
+                    result = sr.ReadToEnd();
+                }
+                return JObject.Parse(result);
+            }
+            catch (Exception)
+            {
+                JObject errObj = new JObject();
+                errObj.Add("success", false);
+                errObj.Add("message", "服务器开小差了，请稍等再试吧！");
+                errObj.Add("code", 500);
+                return errObj;
+            }
+           
+        }
+    }
+}

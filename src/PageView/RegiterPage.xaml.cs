@@ -1,0 +1,56 @@
+using Newtonsoft.Json.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using SolvaRen.API;
+using SolvaRen.Util;
+
+namespace SolvaRen.PageView
+{
+    public partial class RegiterPage : Page
+    {
+        public RegiterPage(MainWindow parentWindows)
+        {
+            InitializeComponent();
+
+            this.parentWindows = parentWindows;
+            backButton.Click += (s, e) => 
+            {
+                this.parentWindows.changePage("login");
+                getCodeButton.Content = "验证码";
+                getCodeButton.IsEnabled = true;
+            };
+        }
+
+        private void getCodeButton_Click(object sender, RoutedEventArgs e)
+        {
+            JObject registerPhoneCodeRes = APIUtil.registerPhoneCode(phoneTextBox.Text.ToString());
+            if (!(bool)registerPhoneCodeRes["success"])
+            {
+                MessageBox.Show(registerPhoneCodeRes["message"].ToString(), "提示");
+            }
+            else
+            {
+                getCodeButton.Content = "已发送";
+                getCodeButton.IsEnabled = false;
+            }
+        }
+
+        private void regiterButton_Click(object sender, RoutedEventArgs e)
+        {
+            JObject regiterRes = APIUtil.register(codeTextBox.Text.ToString(), phoneTextBox.Text.ToString(), pswTextBox.Password.ToString());
+            MessageBox.Show(regiterRes["message"].ToString(), "提示");
+            if (!(bool)regiterRes["success"])
+            {
+
+            }
+            else
+            {
+                parentWindows.changePage("login");
+                getCodeButton.Content = "验证码";
+                getCodeButton.IsEnabled = true;
+            }
+        }
+
+        private MainWindow parentWindows;
+    }
+}
