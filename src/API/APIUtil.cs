@@ -12,7 +12,7 @@ namespace SolvaRen.API
     class APIUtil
     {
         public static CookieContainer coockie = null;
-        public static String comUrl = "http://service.example/api";
+        public static String comUrl = Tool.getConfig("API_URL");
 
         public static JObject userInfo;
         public static String token;

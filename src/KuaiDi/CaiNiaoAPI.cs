@@ -30,7 +30,7 @@ namespace SolvaRen.KuaiDi
             //构造申通数据包
             string content = "{\"waybillNoList\":[" + orderString + "]}";
             byte[] Result = null;
-            String URL = "https://cloudinter-linkgateway.sto.cn/gateway/link.do";
+            String URL = Tool.getConfig("STO_URL");
             using (WebClient wc = new WebClient())
             {
                 NameValueCollection param = new NameValueCollection();
@@ -185,7 +185,7 @@ namespace SolvaRen.KuaiDi
         }
         public string getWebInfo(string number, string phone)
         {
-            String host = "https://jmexpresv2.market.alicloudapi.com";
+            String host = Tool.getConfig("ALI_URL");
             String path = "/express/query-v2";
             String method = "POST";
             String appcode = "YOUR_ALIYUN_APPCODE";
@@ -427,7 +427,7 @@ namespace SolvaRen.KuaiDi
         }
         public string getWebInfo(List<string> orderList)
         {
-            string url = "http://openapi.yto.net.cn/service/waybill_query/v1/YOUR_YTO_USER_ID";//接口请求地址
+            string url = Tool.getConfig("YTO_URL") + "/YOUR_YTO_USER_ID";//接口请求地址
             string userID = "YOUR_YTO_USER_ID";
             string appkey = "YOUR_YTO_APP_KEY";//注册分配的appkey
             string secret = "YOUR_YTO_SECRET";//注册分配的appKey对应的密钥，添加账号后通过邮件方式发送
@@ -585,7 +585,7 @@ namespace SolvaRen.KuaiDi
             string orderNumberStr = orderList[0].Split(new char[] { '|' })[0];
             string phone = orderList[0].Split(new char[] { '|' })[1];
             var json = "{\"billCode\":\"" + orderNumberStr + "\",\"mobilePhone\":\"" + phone + "\"}";
-            System.Net.WebProxy proxy = new System.Net.WebProxy("203.0.113.10", 12808);
+            System.Net.WebProxy proxy = new System.Net.WebProxy(Tool.getConfig("ZTO_PROXY"));
             // 创建一个 HttpClientHandler 并指定代理
             var httpClientHandler = new System.Net.Http.HttpClientHandler
             {
@@ -600,7 +600,7 @@ namespace SolvaRen.KuaiDi
                     content.Headers.Add("x-appKey", appKey);
                     string sign = GetSign(json, appKey, appSec);
                     content.Headers.Add("x-datadigest", sign);
-                    var response = httpClient.PostAsync("https://japi.zto.com/zto.merchant.waybill.track.query", content).GetAwaiter().GetResult();
+                    var response = httpClient.PostAsync(Tool.getConfig("ZTO_URL"), content).GetAwaiter().GetResult();
                     response.EnsureSuccessStatusCode();
                     result = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 }

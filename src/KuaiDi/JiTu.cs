@@ -18,7 +18,7 @@ namespace SolvaRen.KuaiDi
         {
             string apiAccount = "YOUR_JT_API_ACCOUNT";
             string key = "YOUR_JT_PRIVATE_KEY";
-            string url = "https://openapi.jtexpress.com.cn/webopenplatformapi/api/logistics/trace";
+            string url = Tool.getConfig("JT_URL");
 
             string bizContent = "{\"billCodes\":\"";
             foreach (string item in orderList)

@@ -89,7 +89,7 @@ namespace SolvaRen.PageView
                 try
                 {
                     Dictionary<string, string> BodyData = new Dictionary<string, string>();
-                    string PostUrl = "http://yun.zhuzhufanli.com/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
+                    string PostUrl = Tool.getConfig("ZHUZHUYUN_URL") + "/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
                     string Postresult = HttpUtil.Post(PostUrl, BodyData, Common.coocik);
                 }
                 catch

@@ -384,7 +384,7 @@ namespace SolvaRen.PageView
             string createResultStr = "";
             try
             {
-                createResultStr = HttpUtil.Post("http://yun.zhuzhufanli.com/mini/create/", paraCreate, Common.coocik);
+                createResultStr = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/mini/create/", paraCreate, Common.coocik);
             }
             catch
             {
@@ -473,7 +473,7 @@ namespace SolvaRen.PageView
             para.Add("taskname", dataRow["task_name"].ToString());
             try
             {
-                string temp = HttpUtil.Post("http://yun.zhuzhufanli.com/TaskList.aspx", para, Common.coocik);
+                string temp = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/TaskList.aspx", para, Common.coocik);
                 Console.WriteLine(temp);
                 JObject jsonObj = JObject.Parse(temp);
                 // A reply saying the task is already expedited also counts as success, so the
@@ -511,7 +511,7 @@ namespace SolvaRen.PageView
             string allInfoStr = "";
             try
             {
-                allInfoStr = HttpUtil.Post("http://yun.zhuzhufanli.com/mini/select/", paraSel, Common.coocik);
+                allInfoStr = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/mini/select/", paraSel, Common.coocik);
             }
             catch
             {
@@ -542,7 +542,7 @@ namespace SolvaRen.PageView
                 return;
             }
 
-            string downUrl = "https://yun.zhuzhufanli.com/Export.aspx?taskname=" + oneTaskName + "&tabi=0&com=shentong&his=no&sort=";
+            string downUrl = Tool.getConfig("ZHUZHUYUN_URL") + "/Export.aspx?taskname=" + oneTaskName + "&tabi=0&com=shentong&his=no&sort=";
             string tempPath = HttpUtil.HttpDownloadTempFile("tempExcel.xlsx", downUrl, Common.coocik);
 
             // excel 读取和读取到数据库
@@ -872,7 +872,7 @@ namespace SolvaRen.PageView
             para.Add("taskname", delDataRow["task_name"].ToString());
             try
             {
-                string temp = HttpUtil.Post("http://yun.zhuzhufanli.com/TaskList.aspx", para, Common.coocik);
+                string temp = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/TaskList.aspx", para, Common.coocik);
                 Console.WriteLine(temp);
                 Console.WriteLine("云端任务已删除");
             }

@@ -1,0 +1,7 @@
+namespace SolvaRen.Stubs
+{
+    public static class CloudApi
+    {
+        public static void Map(WebApplication app) { }
+    }
+}
