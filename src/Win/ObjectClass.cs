@@ -114,7 +114,7 @@ namespace SolvaRen.Win
         public void tableInit()
         {
             this.loaddingGrid.Visibility = Visibility.Visible;
-            this.mainGrid.Visibility = Visibility.Hidden;
+            this.mainGrid.Visibility = Visibility.Collapsed;
             // The SQLite queries run off the UI thread. The loading grid stays up until
             // tableInitTask swaps it back.
             Thread thread = new Thread(new ThreadStart(tableInitTask));
@@ -583,6 +583,7 @@ namespace SolvaRen.Win
         {
             Hyperlink hyperlink = sender as Hyperlink;
             ProcessStartInfo info = new ProcessStartInfo(hyperlink.NavigateUri.AbsoluteUri);
+            info.UseShellExecute = true;
             System.Diagnostics.Process.Start(info);
         }
     }
@@ -632,6 +633,276 @@ namespace SolvaRen.Win
             dataGrid.ItemsSource = orderDt.DefaultView;
 
             isOK = true;
+        }
+    }
+
+    /// <summary>
+    /// OrderMessage.xaml 的交互逻辑
+    /// </summary>
+    public partial class OrderMessage : Window
+    {
+        public OrderMessage(string title, string text)
+        {
+            InitializeComponent();
+            Title = title;
+            msgText.Text = text;
+        }
+    }
+
+    /// <summary>
+    /// OrderRemake.xaml 的交互逻辑
+    /// </summary>
+    public partial class OrderRemake : Window
+    {
+        public bool isOK = false;
+        public string remarkStr = "";
+
+        public OrderRemake()
+        {
+            InitializeComponent();
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            remarkStr = remarkText.Text;
+            isOK = true;
+            Close();
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+
+    /// <summary>
+    /// OutExcel.xaml 的交互逻辑
+    /// </summary>
+    public partial class OutExcel : Window
+    {
+        private DataTable dt;
+        private bool isStar;
+
+        /// <summary>
+        /// isStar 为 true 时表格来自我的收藏，只影响默认文件名
+        /// </summary>
+        public OutExcel(DataTable dt, bool isStar)
+        {
+            InitializeComponent();
+            this.dt = dt;
+            this.isStar = isStar;
+            countLabel.Content = string.Format("当前页共{0}条数据", dt.Rows.Count);
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog();
+            dialog.Filter = "Excel文件|*.xlsx";
+            dialog.DefaultExt = ".xlsx";
+            dialog.FileName = (isStar ? "我的收藏_" : "查询详情_") + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx";
+            if (dialog.ShowDialog(this) != true) return;
+
+            try
+            {
+                Tool.CreateExcel(dt, dialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("导出失败：" + ex.Message, "提示");
+                return;
+            }
+            MessageBox.Show("导出成功", "提示");
+            Close();
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+
+    /// <summary>
+    /// PriceInput.xaml 的交互逻辑
+    /// </summary>
+    public partial class PriceInput : Window
+    {
+        public bool isOK = false;
+        public double number = 0;
+
+        public PriceInput()
+        {
+            InitializeComponent();
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            double value;
+            if (!double.TryParse(priceText.Text.Trim(), out value) || !double.IsFinite(value) || value <= 0)
+            {
+                MessageBox.Show("请输入大于0的金额", "提示");
+                return;
+            }
+            number = value;
+            isOK = true;
+            Close();
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+
+    /// <summary>
+    /// PayQCode.xaml 的交互逻辑
+    /// </summary>
+    public partial class PayQCode : Window
+    {
+        public bool isOK = false;
+
+        public PayQCode(string codeUrl, string type)
+        {
+            InitializeComponent();
+            payLabel.Content = string.Format("请使用{0}扫码支付", type);
+
+            BarcodeWriterPixelData writer = new BarcodeWriterPixelData
+            {
+                Format = BarcodeFormat.QR_CODE,
+                Options = new ZXing.Common.EncodingOptions { Width = 240, Height = 240, Margin = 1 }
+            };
+            ZXing.Rendering.PixelData pixelData = writer.Write(codeUrl);
+            qrImage.Source = System.Windows.Media.Imaging.BitmapSource.Create(pixelData.Width, pixelData.Height, 96, 96,
+                System.Windows.Media.PixelFormats.Bgr32, null, pixelData.Pixels, pixelData.Width * 4);
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            isOK = true;
+            Close();
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+
+    /// <summary>
+    /// WuliuType.xaml 的交互逻辑
+    /// 编辑 Tool.wuliuReSet 读取的 wuliu_config 规则
+    /// </summary>
+    public partial class WuliuType : Window
+    {
+        public bool isOK = false;
+        private string company;
+
+        public WuliuType(string company)
+        {
+            InitializeComponent();
+            // Same key as Tool.wuliuReSet: every EMS variant shares the rows stored under "EMS".
+            if (company.Contains("EMS"))
+            {
+                company = "EMS";
+            }
+            this.company = company;
+            companyLabel.Content = "快递公司：" + company;
+
+            // A missing row shows the default that Tool.wuliuReSet would write for it.
+            yichangText.Text = getContent("异常件", "退回");
+            qianshouText.Text = getContent("已签收", "已签收");
+            daishouText.Text = getContent("代收", "代收");
+        }
+
+        private string getContent(string name, string defaultContent)
+        {
+            object obj = SQLite.GetSingle("SELECT content FROM wuliu_config WHERE name = $name AND company = $company;",
+                new Microsoft.Data.Sqlite.SqliteParameter("$name", name),
+                new Microsoft.Data.Sqlite.SqliteParameter("$company", company));
+            return obj == null ? defaultContent : obj.ToString();
+        }
+
+        private void saveContent(string name, string content)
+        {
+            int count = SQLite.ExecuteSql("UPDATE wuliu_config SET content = $content WHERE name = $name AND company = $company;",
+                new Microsoft.Data.Sqlite.SqliteParameter("$content", content),
+                new Microsoft.Data.Sqlite.SqliteParameter("$name", name),
+                new Microsoft.Data.Sqlite.SqliteParameter("$company", company));
+            if (count < 1)
+            {
+                SQLite.ExecuteSql("INSERT INTO wuliu_config (company, name, content) VALUES ($company, $name, $content);",
+                    new Microsoft.Data.Sqlite.SqliteParameter("$company", company),
+                    new Microsoft.Data.Sqlite.SqliteParameter("$name", name),
+                    new Microsoft.Data.Sqlite.SqliteParameter("$content", content));
+            }
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            saveContent("异常件", yichangText.Text);
+            saveContent("已签收", qianshouText.Text);
+            saveContent("代收", daishouText.Text);
+            isOK = true;
+            Close();
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+
+    /// <summary>
+    /// Rule.xaml 的交互逻辑
+    /// 编辑 RULE_INDEX 指定的 rule_config 规则
+    /// </summary>
+    public partial class Rule : Window
+    {
+        private int index;
+        private JObject ruleObj;
+
+        public Rule()
+        {
+            InitializeComponent();
+            index = int.Parse(Tool.getConfig("RULE_INDEX"));
+            object content = SQLite.GetSingle("SELECT content FROM rule_config WHERE id = $id;",
+                new Microsoft.Data.Sqlite.SqliteParameter("$id", index));
+            ruleObj = content == null ? new JObject() : JObject.Parse(content.ToString());
+
+            cuofen_model.Text = (string)ruleObj["cuofen_model"];
+            cuofen_count.Text = (string)ruleObj["cuofen_count"];
+            cuofen_time.Text = (string)ruleObj["cuofen_time"];
+            delay_paisong_time.Text = (string)ruleObj["delay_paisong_time"];
+            delay_paisong_1model.Text = (string)ruleObj["delay_paisong_1model"];
+            delay_paisong_2model.Text = (string)ruleObj["delay_paisong_2model"];
+            delay_zhongzhuan_time.Text = (string)ruleObj["delay_zhongzhuan_time"];
+            delay_zhongzhuan_1model.Text = (string)ruleObj["delay_zhongzhuan_1model"];
+            delay_zhongzhuan_2model.Text = (string)ruleObj["delay_zhongzhuan_2model"];
+            delay_stop_time.Text = (string)ruleObj["delay_stop_time"];
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            ruleObj["cuofen_model"] = cuofen_model.Text;
+            ruleObj["cuofen_count"] = cuofen_count.Text.Trim();
+            ruleObj["cuofen_time"] = cuofen_time.Text.Trim();
+            ruleObj["delay_paisong_time"] = delay_paisong_time.Text.Trim();
+            ruleObj["delay_paisong_1model"] = delay_paisong_1model.Text;
+            ruleObj["delay_paisong_2model"] = delay_paisong_2model.Text;
+            ruleObj["delay_zhongzhuan_time"] = delay_zhongzhuan_time.Text.Trim();
+            ruleObj["delay_zhongzhuan_1model"] = delay_zhongzhuan_1model.Text;
+            ruleObj["delay_zhongzhuan_2model"] = delay_zhongzhuan_2model.Text;
+            ruleObj["delay_stop_time"] = delay_stop_time.Text.Trim();
+
+            SQLite.ExecuteSql("INSERT OR REPLACE INTO rule_config (id, content) VALUES ($id, $content);",
+                new Microsoft.Data.Sqlite.SqliteParameter("$id", index),
+                new Microsoft.Data.Sqlite.SqliteParameter("$content", ruleObj.ToString(Newtonsoft.Json.Formatting.None)));
+            MessageBox.Show("规则保存成功", "提示");
+            Close();
+        }
+
+        private void Button_Click_1(object sender, RoutedEventArgs e)
+        {
+            Close();
         }
     }
 }
