@@ -630,12 +630,12 @@ namespace SolvaRen.KuaiDi
             var rs = obj["result"] as JArray;
             if (rs == null)
             {
-                ZhongTongSqlList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + timeStr + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + orderNumberStr.Replace("'", "''") + "';");
+                lock (ZhongTongSqlList) ZhongTongSqlList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + timeStr + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + orderNumberStr.Replace("'", "''") + "';");
                 return;
             }
             if (rs.Count < 1)
             {
-                ZhongTongSqlList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + timeStr + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + orderNumberStr.Replace("'", "''") + "';");
+                lock (ZhongTongSqlList) ZhongTongSqlList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + timeStr + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + orderNumberStr.Replace("'", "''") + "';");
                 return;
             }
             IEnumerable<JToken> trackList = (from items in rs orderby items["scanDate"] select items);
@@ -697,7 +697,7 @@ namespace SolvaRen.KuaiDi
                             Tool.resetInfoStr(new_time_to_now),
                             Tool.resetInfoStr(orderNumberStr)
                     );
-            ZhongTongSqlList.Add(SqlStr);
+            lock (ZhongTongSqlList) ZhongTongSqlList.Add(SqlStr);
         }
         public void runZhongTongSql()
         {

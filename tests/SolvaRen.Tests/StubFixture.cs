@@ -44,6 +44,7 @@ namespace SolvaRen.Tests
 
         public void Dispose()
         {
+            Common.close = true;
             app.StopAsync().GetAwaiter().GetResult();
         }
     }
