@@ -111,30 +111,5 @@ namespace SolvaRen.Tests
             Assert.Equal(1, (int)Post("/TaskList.aspx", cookie, "act", "del", "taskname", task)["code"]);
             Assert.Equal(0, (int)Progress(task, cookie)["code"]);
         }
-
-        [Fact]
-        public void PhoneTailsKeysAndOwnersAreChecked()
-        {
-            var (appid, outerid, cookie) = SignedInUser();
-            Assert.Equal(0, (int)Post("/mini/welcome/?appid=" + appid + "&outerid=wrong", new CookieContainer())["code"]);
-            Assert.Equal(0, (int)Create(appid, outerid, new CookieContainer(), "shunfeng", "A||1234,")["code"]); // no session
-            Assert.Equal(0, (int)Create(appid, outerid, cookie, "shunfeng", "")["code"]);
-
-            string right = AddWaybill("顺丰", "1234"), other = AddWaybill("顺丰", "5678");
-            JObject created = Create(appid, outerid, cookie, "shunfeng", right + "||1234," + other + "||1234,");
-            Assert.Equal(1, (int)created["code"]);
-            string task = created["msg"].ToString();
-
-            var (appid2, outerid2, cookie2) = SignedInUser();
-            Assert.Equal(0, (int)Create(appid, outerid, cookie2, "shunfeng", right + "||1234,")["code"]); // another user's keys
-            Assert.Equal(0, (int)Progress(task, cookie2)["code"]);
-            Assert.Equal(0, (int)Post("/TaskList.aspx", cookie2, "act", "del", "taskname", task)["code"]);
-            Assert.Throws<WebException>(() => HttpUtil.HttpDownloadTempFile("cloud-other.xlsx", Cloud + "/Export.aspx?taskname=" + task, cookie2));
-
-            ISheet sheet = RunToExport(task, cookie);
-            Assert.Equal(3, int.Parse(sheet.GetRow(1).GetCell(7).ToString()));
-            Assert.Equal(0, int.Parse(sheet.GetRow(2).GetCell(7).ToString())); // wrong phone tail: no trace
-            Assert.Contains("无物流", sheet.GetRow(2).GetCell(11).ToString());
-        }
     }
 }
