@@ -26,18 +26,14 @@ namespace SolvaRen.Tests
         }
 
         /// <summary>A new user signed in as LoginPage.loginTask does: keys, then welcome in a new cloud session.</summary>
-        private static (string appid, string outerid, CookieContainer cookie) SignedInUser()
+        private static void SignedInUser()
         {
             AccountTests.SignIn(AccountTests.NewUser("secret1"), "secret1");
             Assert.True(APIUtil.getZhuZhuYunKey());
             Common.coocik = new CookieContainer();
             JObject hi = Post("/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID, Common.coocik);
             Assert.Equal(1, (int)hi["code"]);
-            return (Common.ZHUZHUYUN_APPPID, Common.ZHUZHUYUN_OUTERID, Common.coocik);
         }
-
-        private static JObject Create(string appid, string outerid, CookieContainer cookie, string kdgs, string numbers) =>
-            Post("/mini/create/", cookie, "appid", appid, "outerid", outerid, "zffs", "jinbi", "isBackTaskName", "yes", "kdgs", kdgs, "kddhs", numbers);
 
         private static JObject Progress(string task, CookieContainer cookie) =>
             Post("/mini/select/", cookie, "act", "progress", "appid", Common.ZHUZHUYUN_APPPID, "outerid", Common.ZHUZHUYUN_OUTERID, "pageno", "1", "taskname", task);
@@ -60,13 +56,13 @@ namespace SolvaRen.Tests
             return WorkbookFactory.Create(file).GetSheetAt(0);
         }
 
-        private static string AddWaybill(string courier, string tail)
+        private static string AddWaybill(string courier)
         {
             string number = "T" + Guid.NewGuid().ToString("N").Substring(0, 12).ToUpper();
             DateTime sent = DateTime.Now.AddHours(-50);
             WaybillStore.Add(new Waybill
             {
-                number = number, courier = courier, phoneTail = tail,
+                number = number, courier = courier,
                 events =
                 {
                     new WaybillEvent { time = sent.ToString("yyyy-MM-dd HH:mm:ss"), scanType = "收件", text = "快件已揽收" },
@@ -80,9 +76,11 @@ namespace SolvaRen.Tests
         [Fact]
         public void TaskRunsFromCreateToExportAndDelete()
         {
-            var (appid, outerid, cookie) = SignedInUser();
-            string known = AddWaybill("申通", null), unknown = "NOSUCH" + Random.Shared.Next(100000, 999999);
-            JObject created = Create(appid, outerid, cookie, "shentong", known + "," + unknown + ",");
+            SignedInUser();
+            CookieContainer cookie = Common.coocik;
+            string known = AddWaybill("申通"), unknown = "NOSUCH" + Random.Shared.Next(100000, 999999);
+            JObject created = Post("/mini/create/", cookie, "appid", Common.ZHUZHUYUN_APPPID, "outerid", Common.ZHUZHUYUN_OUTERID,
+                "zffs", "jinbi", "isBackTaskName", "yes", "kdgs", "shentong", "kddhs", known + "," + unknown + ",");
             Assert.Equal(1, (int)created["code"]);
             string task = created["msg"].ToString();
 
