@@ -314,7 +314,7 @@ namespace SolvaRen.KuaiDi
                 for (int i=orderArr.Count-1;i>=0;i--)
                 {
                     JObject tiemOrder = orderArr[i] as JObject;
-                    DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(tiemOrder["time"].ToString())).DateTime;
+                    DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(tiemOrder["time"].ToString())).LocalDateTime;
                     string zhonghexintime = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
                     info += zhonghexintime + " | " + tiemOrder["areaName"]?.ToString() + " " + tiemOrder["desc"]?.ToString() + "\n\n";
                 }
@@ -323,8 +323,8 @@ namespace SolvaRen.KuaiDi
                     logisticsType = "异常件";
                 }
                 //计算派件时间
-                DateTime StartDate = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(orderArr[0]["time"].ToString())).DateTime;
-                DateTime EndDate = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(orderArr[orderArr.Count-1]["time"].ToString())).DateTime;
+                DateTime StartDate = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(orderArr[0]["time"].ToString())).LocalDateTime;
+                DateTime EndDate = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(orderArr[orderArr.Count-1]["time"].ToString())).LocalDateTime;
                 string time_com= Tool.time2hour((EndDate - StartDate).TotalHours.ToString());
                 string send_time_to_now= Tool.time2hour((DateTime.Now - StartDate).TotalHours.ToString());
                 string new_time_to_now = Tool.time2hour((DateTime.Now - EndDate).TotalHours.ToString());
@@ -663,8 +663,8 @@ namespace SolvaRen.KuaiDi
                 logisticsType = "异常件";
             }
             //计算派件时间
-            DateTime StartDate = DateTimeOffset.FromUnixTimeMilliseconds((long)orderArr[0]["scanDate"]).DateTime;
-            DateTime EndDate = DateTimeOffset.FromUnixTimeMilliseconds((long)orderArr[orderArr.Count-1]["scanDate"]).DateTime;
+            DateTime StartDate = DateTimeOffset.FromUnixTimeMilliseconds((long)orderArr[0]["scanDate"]).LocalDateTime;
+            DateTime EndDate = DateTimeOffset.FromUnixTimeMilliseconds((long)orderArr[orderArr.Count-1]["scanDate"]).LocalDateTime;
             string time_com = Tool.time2hour((EndDate - StartDate).TotalHours.ToString());
             string send_time_to_now = Tool.time2hour((DateTime.Now - StartDate).TotalHours.ToString());
             string new_time_to_now = Tool.time2hour((DateTime.Now - EndDate).TotalHours.ToString());

@@ -314,9 +314,8 @@ Console.WriteLine(ex.Message);
 
         public static string ConvertLongToDateTimeString(long timestamp)
         {
-            // The input is in milliseconds, and the result is formatted as UTC clock time, not
-            // local time.
-            DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
+            // The input is in milliseconds; the result is formatted as local time.
+            DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).LocalDateTime;
             return dateTime.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
