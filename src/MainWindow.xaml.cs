@@ -24,6 +24,8 @@ namespace SolvaRen
             regiterPage = new RegiterPage(this);
             forgetPage = new ForgetPage(this);
             loaddingPage = new LoaddingPage();
+            // 页面只由 changePage 切换，不保留后退记录
+            mainFrame.Navigated += delegate { while (mainFrame.CanGoBack) mainFrame.RemoveBackEntry(); };
             changePage("login");
         }
 

@@ -52,7 +52,9 @@ namespace SolvaRen.PageView
             };
             userInfo.Click += delegate (object s, RoutedEventArgs e)
             {
-                new UserInfo().ShowDialog();
+                UserInfo userWin = new UserInfo();
+                if (userWin.isOK)
+                    userWin.ShowDialog();
             };
             aboutMe.Click += delegate (object s, RoutedEventArgs e)
             {
@@ -622,13 +624,12 @@ namespace SolvaRen.PageView
                         now_province = '{10}',
                         now_city = '{11}',
                         delay_info = '{12}',
-                        cuofen_info = '{13}',
-                        remark = '{14}'
-                        WHERE order_number = '{15}';",
+                        cuofen_info = '{13}'
+                        WHERE order_number = '{14}';",
                         sqlText(reTable.Rows[i]["query_time"]), sqlText(reTable.Rows[i]["send_time"]), sqlText(reTable.Rows[i]["new_time"]), sqlText(reTable.Rows[i]["info_count"]),
                         sqlText(reTable.Rows[i]["info"]), sqlText(reTable.Rows[i]["type"]), sqlText(reTable.Rows[i]["state"]), sqlText(reTable.Rows[i]["time_com"]),
                         sqlText(reTable.Rows[i]["send_time_to_now"]), sqlText(reTable.Rows[i]["new_time_to_now"]), sqlText(reTable.Rows[i]["now_province"]), sqlText(reTable.Rows[i]["now_city"]),
-                        sqlText(reTable.Rows[i]["delay_info"]), sqlText(reTable.Rows[i]["cuofen_info"]), sqlText(reTable.Rows[i]["remark"]), sqlText(reTable.Rows[i]["order_number"])));
+                        sqlText(reTable.Rows[i]["delay_info"]), sqlText(reTable.Rows[i]["cuofen_info"]), sqlText(reTable.Rows[i]["order_number"])));
                 }
             }
             // 每次查询都进行刷新
