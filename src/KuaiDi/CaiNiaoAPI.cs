@@ -18,10 +18,9 @@ namespace SolvaRen.KuaiDi
         public static string onceQuery(List<string> orderList)
         {
             string orderString = "";
-            foreach (string orderStr in orderList)
+            for (int index = 0; index < orderList.Count; index++)
             {
-                orderString += "\"" + orderStr + "\"";
-                int index = orderList.IndexOf(orderStr);
+                orderString += "\"" + orderList[index] + "\"";
                 if (index != orderList.Count - 1)
                 {
                     orderString += ",";
@@ -181,6 +180,8 @@ namespace SolvaRen.KuaiDi
                     break;
                 }
             }
+            if (rs.Equals("{}"))//请求全部失败，不当作无物流
+                throw new Exception("阿里云接口请求失败：" + orderList[0]);
             return rs;
         }
         public string getWebInfo(string number, string phone)
@@ -232,7 +233,7 @@ namespace SolvaRen.KuaiDi
             try
             {
                 System.IO.Stream st = httpResponse.GetResponseStream();
-                System.IO.StreamReader reader = new System.IO.StreamReader(st, Encoding.GetEncoding("utf-8"));
+                using System.IO.StreamReader reader = new System.IO.StreamReader(st, Encoding.GetEncoding("utf-8"));
                 string s = reader.ReadToEnd();
                 return s;
             }
@@ -396,7 +397,7 @@ namespace SolvaRen.KuaiDi
             lock(AliyunSqlList)
             {
                 SQLite.ExecuteSqlTran(AliyunSqlList);
-                AliyunSqlList = new List<string>();
+                AliyunSqlList.Clear();
             }
         }
     }
@@ -423,6 +424,8 @@ namespace SolvaRen.KuaiDi
                     break;
                 }
             }
+            if (rs.Equals("{}"))//请求全部失败，不当作无物流
+                throw new Exception("圆通接口请求失败：" + orderList[0]);
             return rs;
         }
         public string getWebInfo(List<string> orderList)
@@ -456,8 +459,8 @@ namespace SolvaRen.KuaiDi
             writer.Close();
             try
             {
-                HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse();//获取响应的信息
-                StreamReader readerReadToEnd = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);//从该request对象中流
+                using HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse();//获取响应的信息
+                using StreamReader readerReadToEnd = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);//从该request对象中流
                 string rs = readerReadToEnd.ReadToEnd();
                 return rs;
             }
@@ -569,7 +572,7 @@ namespace SolvaRen.KuaiDi
             lock(YuanTongSqlList)
             {
                 SQLite.ExecuteSqlTran(YuanTongSqlList);
-                YuanTongSqlList = new List<string>();
+                YuanTongSqlList.Clear();
             }
         }
     }
@@ -704,7 +707,7 @@ namespace SolvaRen.KuaiDi
             lock(ZhongTongSqlList)
             {
                 SQLite.ExecuteSqlTran(ZhongTongSqlList);
-                ZhongTongSqlList = new List<string>();
+                ZhongTongSqlList.Clear();
             }
         }
     }

@@ -53,8 +53,8 @@ namespace SolvaRen.KuaiDi
             writer.Write(payload, 0, payload.Length);
             writer.Close();
 
-            HttpWebResponse webReponse = (HttpWebResponse)webRequest.GetResponse();
-            StreamReader sr = new StreamReader(webReponse.GetResponseStream(), Encoding.UTF8);
+            using HttpWebResponse webReponse = (HttpWebResponse)webRequest.GetResponse();
+            using StreamReader sr = new StreamReader(webReponse.GetResponseStream(), Encoding.UTF8);
             string resultStr = sr.ReadToEnd();
 
             return resultStr;

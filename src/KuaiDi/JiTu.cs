@@ -21,10 +21,9 @@ namespace SolvaRen.KuaiDi
             string url = Tool.getConfig("JT_URL");
 
             string bizContent = "{\"billCodes\":\"";
-            foreach (string item in orderList)
+            for (int plus = 0; plus < orderList.Count; plus++)
             {
-                bizContent = bizContent + item;
-                int plus = orderList.IndexOf(item);
+                bizContent = bizContent + orderList[plus];
                 if (plus != (orderList.Count-1))
                 {
                     bizContent = bizContent + ",";
@@ -52,8 +51,8 @@ namespace SolvaRen.KuaiDi
             writer.Write(payload, 0, payload.Length);
             writer.Close();
 
-            HttpWebResponse webReponse = (HttpWebResponse)webRequest.GetResponse();
-            StreamReader sr = new StreamReader(webReponse.GetResponseStream(), Encoding.UTF8);
+            using HttpWebResponse webReponse = (HttpWebResponse)webRequest.GetResponse();
+            using StreamReader sr = new StreamReader(webReponse.GetResponseStream(), Encoding.UTF8);
             string resultStr = sr.ReadToEnd();
 
             return resultStr;

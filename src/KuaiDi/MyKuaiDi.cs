@@ -193,7 +193,7 @@ namespace SolvaRen.KuaiDi
                 }
                 try
                 {
-                    if (countCom % 30 == 0 || countCom + 1 == orderListTable.Rows.Count)
+                    if (countCom % 30 == 0 || countCom + orderList.Count == orderListTable.Rows.Count)
                     {
                         zhongtong.runZhongTongSql();
                     }
@@ -221,6 +221,7 @@ namespace SolvaRen.KuaiDi
                 }
                 catch (Exception ex)
                 {
+                    isEx = true;
                     e = ex;
                     Console.WriteLine("申通单次查询出现错误");
                 }
@@ -241,7 +242,7 @@ namespace SolvaRen.KuaiDi
                 }
                 try
                 {
-                    if (countCom % 30 == 0 || countCom + 1 == orderListTable.Rows.Count)
+                    if (countCom % 30 == 0 || countCom + orderList.Count == orderListTable.Rows.Count)
                     {
                         yuantong.runYuanTongSql();
                     }
@@ -268,6 +269,7 @@ namespace SolvaRen.KuaiDi
                 }
                 catch (Exception ex)
                 {
+                    isEx = true;
                     e = ex;
                     Console.WriteLine("极兔单次查询出现错误");
                 }
@@ -288,7 +290,7 @@ namespace SolvaRen.KuaiDi
                 }
                 try
                 {
-                    if (countCom % 30 == 0 || countCom + 1 == orderListTable.Rows.Count)
+                    if (countCom % 30 == 0 || countCom + orderList.Count == orderListTable.Rows.Count)
                     {
                         aliAPI.runYuanTongSql();
                     }
@@ -303,7 +305,8 @@ namespace SolvaRen.KuaiDi
             }
             else
             {
-                new Exception("没有这种快递自有接口：[" + typeStr + "]");
+                countComAdd(orderList.Count);
+                throw new Exception("没有这种快递自有接口：[" + typeStr + "]");
             }
 
             if (isEx)

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -120,9 +121,9 @@ namespace SolvaRen.Util
         public static string DecodeBase64(string code_type, string code)
         {
             string decode = "";
-            byte[] bytes = Convert.FromBase64String(code);
             try
             {
+                byte[] bytes = Convert.FromBase64String(code);
                 decode = Encoding.GetEncoding(code_type).GetString(bytes);
             }
             catch
@@ -406,12 +407,12 @@ Console.WriteLine(ex.Message);
                         sqlList.Add(string.Format("UPDATE \'task_item_{0}\' SET \'type\'=\'运输中\' WHERE id = {1};", taskId, dataTable.Rows[i]["id"]));
                         continue;
                     }
-                    // In a rule, XXX stands for any text (matched lazily as ".+?"). Spaces and
-                    // carriage returns are removed, and each remaining line is a separate pattern.
-                    re_content = re_content.Replace("XXX", ".+?");
+                    // In a rule, XXX stands for any text (matched lazily as ".+?") and every other
+                    // character stands for itself. Spaces and carriage returns are removed, and
+                    // each remaining line is a separate pattern.
                     re_content = re_content.Replace("\r", "");
                     re_content = re_content.Replace(" ", "");
-                    string[] res = re_content.Split('\n');
+                    string[] res = re_content.Split('\n').Select(r => System.Text.RegularExpressions.Regex.Escape(r).Replace("XXX", ".+?")).ToArray();
                     System.Text.RegularExpressions.Match mc = null;
                     //把物流信息按“\n\n”分割存为数组
                     string info = dataTable.Rows[i]["info"].ToString();
@@ -451,7 +452,7 @@ Console.WriteLine(ex.Message);
                             break;
                         }
                     }
-                    if (mc.Length > 0)
+                    if (mc != null && mc.Length > 0)
                     {
                         sqlList.Add(string.Format("UPDATE \'task_item_{0}\' SET \'type\'=\'{1}\' WHERE id = {2};", taskId, typeWhat , dataTable.Rows[i]["id"]));
                         break;
