@@ -75,8 +75,8 @@ namespace SolvaRen.API
             {
                 Util.Common.login = false;
                 Util.Common.needUpdateRate = false;
-                coockie = null;
                 APIUtil.loginOut();
+                coockie = null;
                 return false;
             }
             else

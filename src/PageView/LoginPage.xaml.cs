@@ -115,6 +115,7 @@ namespace SolvaRen.PageView
 
             Thread task = new Thread(loginTask);
             username = usernameTextBox.Text;
+            psw = pswTextBox.Password;
             if (remenberButton.IsChecked.Value)
             {
                 Tool.saveConfig("REMENBER_PSW", "1");

@@ -34,8 +34,8 @@ namespace SolvaRen.PageView
                 // set again.
                 Common.login = false;
                 Common.needUpdateRate = false;
-                APIUtil.coockie = null;
                 APIUtil.loginOut();
+                APIUtil.coockie = null;
                 this.parentWindows.changePage("login");
             };
             addOrder.Click += delegate (object s, RoutedEventArgs e)
@@ -254,7 +254,9 @@ namespace SolvaRen.PageView
                 {
                     // Each 6-second pass skips finished (100%), failed (出错) and already running
                     // tasks. The four carriers matched by name go to MyKuaiDi. The first is passed
-                    // a count of 1, the others their class's onceCount.
+                    // a count of 1, the others their class's onceCount. The pass walks the table
+                    // it starts with, since init may replace dt on the UI thread meanwhile.
+                    DataTable dt = this.dt;
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
                         string rate = dt.Rows[i]["rate"].ToString();
@@ -548,7 +550,7 @@ namespace SolvaRen.PageView
             string tempPath = HttpUtil.HttpDownloadTempFile("tempExcel.xlsx", downUrl, Common.coocik);
 
             // excel 读取和读取到数据库
-            IWorkbook workbook = WorkbookFactory.Create(tempPath);
+            using IWorkbook workbook = WorkbookFactory.Create(tempPath);
             ISheet sheet = workbook.GetSheetAt(0);
             List<string> sqlTranStr = new List<string>();
             // Row 0 of the sheet is the header. Column 7 must parse as an integer. Any other text
@@ -839,8 +841,8 @@ namespace SolvaRen.PageView
                     DataTable delete = SQLite.GetDataTable(string.Format("SELECT * FROM task WHERE id = {0};", btn.DataContext));
                     delDataRow = delete.Rows[0];
                     // The cloud delete runs on its own thread so the network call doesn't hold up
-                    // the UI. delTask reads delDataRow, so the field is set before Start.
-                    Thread delThread = new Thread(new ThreadStart(delTask));
+                    // the UI. delTask is handed the row, so a later delete cannot change it.
+                    Thread delThread = new Thread(() => delTask(delete.Rows[0]));
                     delThread.Start();
                     SQLite.ExecuteSql(string.Format("DELETE FROM task WHERE id = {0};", btn.DataContext));
                     try
@@ -865,7 +867,7 @@ namespace SolvaRen.PageView
 
 
         }
-        public void delTask()
+        public void delTask(DataRow delDataRow)
         {
             Console.WriteLine(string.Format("尝试{0}的任务删除", delDataRow["task_name"]));
             Dictionary<string, string> para = new Dictionary<string, string>();
@@ -942,7 +944,7 @@ namespace SolvaRen.PageView
                     Common.runningTaskId.Remove(dataRow["id"].ToString());
                     DataTable delete = SQLite.GetDataTable(string.Format("SELECT * FROM task WHERE id = {0};", dataRow["id"]));
                     delDataRow = delete.Rows[0];
-                    Thread delThread = new Thread(new ThreadStart(delTask));
+                    Thread delThread = new Thread(() => delTask(delete.Rows[0]));
                     delThread.Start();
                     SQLite.ExecuteSql(string.Format("DELETE FROM task WHERE id = {0};", dataRow["id"]));
                     try

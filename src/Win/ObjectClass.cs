@@ -133,6 +133,7 @@ namespace SolvaRen.Win
 
         private void btnInfo(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null) return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
 
             new OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", row["company"], row["order_number"], row["info"])).ShowDialog();
@@ -146,6 +147,7 @@ namespace SolvaRen.Win
 
         private void btnRemakr(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null) return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
 
             OrderRemake orderRemake = new OrderRemake();
@@ -161,12 +163,14 @@ namespace SolvaRen.Win
 
         private void btnBaidu(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null) return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
 
             Tool.openExplore(string.Format("https://www.baidu.com/s?ie=utf-8&f=8&rsv_bp=1&ch=1&wd={0}{1}快递", row["order_number"],row["company"]));
         }
         private void btnStar(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null) return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             // This deletes every starred row with this order number, not only the selected id.
             // Clearing is_star in the task's own item table is best effort, and a failure there
@@ -249,8 +253,8 @@ namespace SolvaRen.Win
 
         private void queryOrder(object sender, RoutedEventArgs e)
         {
-            // This filters the tab that is currently open, in memory, and treats the key as a
-            // regular expression. Searching again while on the search tab narrows the previous
+            // This filters the tab that is currently open, in memory, and matches the key as
+            // plain text. Searching again while on the search tab narrows the previous
             // results. A reload instead rebuilds the search tab with SQL LIKE on the same key.
             queryKey = queryText.Text.ToString();
             if (queryKey.Equals(""))
@@ -268,10 +272,9 @@ namespace SolvaRen.Win
                 while (ini < nowDt.Rows.Count)
                 {
                     // Each field is tried only when the one before it failed, so a row is added at
-                    // most once. A zero-length regex match (for example from "^") counts as no
-                    // match here.
+                    // most once.
                     Match m = Regex.Match(nowDt.Rows[ini]["order_number"].ToString(),
-                                   queryKey);
+                                   Regex.Escape(queryKey));
 
                     if (m.Length > 0)
                     {
@@ -280,7 +283,7 @@ namespace SolvaRen.Win
                     else
                     {
                         m = Regex.Match(nowDt.Rows[ini]["company"].ToString(),
-                                 queryKey);
+                                 Regex.Escape(queryKey));
 
                         if (m.Length > 0)
                         {
@@ -289,7 +292,7 @@ namespace SolvaRen.Win
                         else
                         {
                             m = Regex.Match(nowDt.Rows[ini]["info"].ToString(),
-                                 queryKey);
+                                 Regex.Escape(queryKey));
 
                             if (m.Length > 0)
                             {
@@ -298,7 +301,7 @@ namespace SolvaRen.Win
                             else
                             {
                                 m = Regex.Match(nowDt.Rows[ini]["remark"].ToString(),
-                                 queryKey);
+                                 Regex.Escape(queryKey));
 
                                 if (m.Length > 0)
                                 {
@@ -357,6 +360,7 @@ namespace SolvaRen.Win
 
         private void btnCopy(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null) return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             string waybillNos = row["order_number"].ToString();
             Clipboard.SetDataObject(waybillNos);
@@ -372,8 +376,9 @@ namespace SolvaRen.Win
             string key = "";
             
             // Carriage returns are stripped so CRLF text splits cleanly, and blank lines are
-            // skipped. Each key adds four LIKE clauses joined by OR. queryKey is left unchanged,
-            // so the next reload replaces these results with the last single-key search.
+            // skipped; with no key left nothing is searched. Each key adds four LIKE clauses
+            // joined by OR. queryKey is left unchanged, so the next reload replaces these
+            // results with the last single-key search.
             string[] keyArr = moreKeyQuery.keyStr.Replace("\r","").Split('\n');
 
             foreach (string k in keyArr)
@@ -384,6 +389,7 @@ namespace SolvaRen.Win
 
                 
             }
+            if (key.Equals("")) return;
             key = string.Format("SELECT * FROM task_star WHERE {0} ORDER BY id DESC;", key);
             DataTable dt = SQLite.GetDataTable(key);
 
@@ -400,6 +406,7 @@ namespace SolvaRen.Win
             if (drv == null)
             {//判断是否选中了右键菜单中的数据
                 dataGridMenu.Visibility = Visibility.Hidden;//如果未选中数据，则屏蔽右键菜单
+                return;
             }
             string s = drv.Row.ToString();
             Console.WriteLine(s);

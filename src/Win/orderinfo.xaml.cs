@@ -258,8 +258,9 @@ namespace SolvaRen.Win
 		/// </summary>
 		private void btnInfo(object sender, RoutedEventArgs e)
 		{
-			// The context-menu handlers read the selected row without a null check.
-			// dataGridMenu_Opened selects row 0 when nothing is selected.
+			// dataGridMenu_Opened selects row 0 when nothing is selected. On an empty tab
+			// nothing can be selected, and the context-menu handlers do nothing.
+			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			new OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", row["company"], row["order_number"], row["info"])).ShowDialog();
 		}
@@ -286,6 +287,7 @@ namespace SolvaRen.Win
 		/// </summary>
 		private void btnRemakr(object sender, RoutedEventArgs e)
 		{
+			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			OrderRemake orderRemake = new OrderRemake();
 			orderRemake.remarkText.Text = row["remark"].ToString();
@@ -304,6 +306,7 @@ namespace SolvaRen.Win
 		//打开浏览器
 		private void btnBaidu(object sender, RoutedEventArgs e)
 		{
+			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			// Opens a web search for the parcel number followed by the company name and 快递.
 			Tool.openExplore(string.Format("https://www.baidu.com/s?ie=utf-8&f=8&rsv_bp=1&ch=1&wd={0}{1}快递", row["order_number"], row["company"]));
@@ -373,28 +376,26 @@ namespace SolvaRen.Win
 				var dtnow = dtsource.Clone();
 				for (int i = 0; i < dtsource.Rows.Count; i++)
 				{
-					// The key is used as a regular-expression pattern: '.' matches any character,
-					// and an invalid pattern makes Regex.Match throw. A zero-length match counts
-					// as no match.
-					Match mc = Regex.Match(dtsource.Rows[i]["order_number"].ToString(), queryKey);
+					// The key is matched as plain text, like the LIKE search a reload builds from it.
+					Match mc = Regex.Match(dtsource.Rows[i]["order_number"].ToString(), Regex.Escape(queryKey));
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
 						continue;
 					}
-					mc = Regex.Match(dtsource.Rows[i]["company"].ToString(), queryKey);
+					mc = Regex.Match(dtsource.Rows[i]["company"].ToString(), Regex.Escape(queryKey));
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
 						continue;
 					}
-					mc = Regex.Match(dtsource.Rows[i]["info"].ToString(), queryKey);
+					mc = Regex.Match(dtsource.Rows[i]["info"].ToString(), Regex.Escape(queryKey));
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
 						continue;
 					}
-					mc = Regex.Match(dtsource.Rows[i]["remark"].ToString(), queryKey);
+					mc = Regex.Match(dtsource.Rows[i]["remark"].ToString(), Regex.Escape(queryKey));
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
@@ -802,7 +803,7 @@ namespace SolvaRen.Win
 									string modelq = (string)schemeObj["delay_paisong_1model"];
 									modelq = modelq.Replace("XXX", ".+?");
 									modelq = modelq.Replace("\r", "");
-									modelq = modelq.Replace(" ", @"\s");
+									modelq = modelq.Replace(" ", "");
 									string[] modelArrq = modelq.Split('\n');
 									Match mq = null;
 									for (int k = 0; k < modelArrq.Length; k++)
@@ -904,6 +905,7 @@ namespace SolvaRen.Win
 		/// </summary>
 		private void btnYanwu(object sender, RoutedEventArgs e)
 		{
+			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			if (row["delay_info"] == null || row["delay_info"].ToString().Equals(""))
 			{
@@ -921,6 +923,7 @@ namespace SolvaRen.Win
 		/// </summary>
 		private void btnCuofen(object sender, RoutedEventArgs e)
 		{
+			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			if (row["cuofen_info"] == null || row["cuofen_info"].ToString().Equals(""))
 			{
@@ -936,6 +939,7 @@ namespace SolvaRen.Win
 		/// </summary>
 		private void btnCopy(object sender, RoutedEventArgs e)
 		{
+			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			var order = row["order_number"].ToString();
 			System.Windows.Clipboard.SetDataObject(order);
@@ -993,8 +997,8 @@ namespace SolvaRen.Win
 			if (!window.isOK) return;
 			string sqlAddWhere = "";
 			// Empty lines are skipped. Each remaining key matches number, company, tracking text
-			// or remark, and all conditions are joined with OR. If every line is empty, the WHERE
-			// clause has no condition.
+			// or remark, and all conditions are joined with OR. If every line is empty, nothing
+			// is searched.
 			string[] keyArr = window.keyStr.Replace("\r", "").Split('\n');
 			foreach (string key in keyArr)
 			{
@@ -1008,6 +1012,7 @@ namespace SolvaRen.Win
 				}
 				sqlAddWhere += "order_number LIKE '%" + sqlText(key) + "%' OR company LIKE '%" + sqlText(key) + "%' OR info LIKE '%" + sqlText(key) + "%' OR remark LIKE '%" + sqlText(key) + "%'";
 			}
+			if (sqlAddWhere.Equals("")) return;
 			string sql = string.Format("SELECT * FROM task_item_{0} WHERE {1} ORDER BY id ASC;", orderRowInfo["id"], sqlAddWhere);
 			DataTable dt = SQLite.GetDataTable(sql);
 			dt = tableCom(dt);
@@ -1025,6 +1030,7 @@ namespace SolvaRen.Win
 			if (selectedRecord == null)
 			{
 				dataGridMenu.Visibility = Visibility.Collapsed;
+				return;
 			}
 			string DriverID = selectedRecord.Row.ToString();
 			Console.WriteLine(DriverID);
@@ -1048,6 +1054,8 @@ namespace SolvaRen.Win
 			{
 				dataGrid.SelectedIndex = 0;
 			}
+			// On an empty tab nothing can be selected, so nothing opens.
+			if (dataGrid.SelectedItem == null) return;
 			// Shows the same dialog as the 查看物流信息 menu item.
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			new OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", row["company"], row["order_number"], row["info"])).ShowDialog();
