@@ -22,7 +22,6 @@ namespace SolvaRen.PageView
         private MainWindow parentWindows = null;
         private DataTable dt = null;
         private int refulshUIFlag = 0;
-        private DataRow delDataRow = null; // 删除任务时用
         public MenuPage(MainWindow parentWindows)
         {
             this.parentWindows = parentWindows;
@@ -839,10 +838,10 @@ namespace SolvaRen.PageView
                     // this id as in progress.
                     Common.runningTaskId.Remove(btn.DataContext.ToString());
                     DataTable delete = SQLite.GetDataTable(string.Format("SELECT * FROM task WHERE id = {0};", btn.DataContext));
-                    delDataRow = delete.Rows[0];
+                    DataRow delDataRow = delete.Rows[0];
                     // The cloud delete runs on its own thread so the network call doesn't hold up
                     // the UI. delTask is handed the row, so a later delete cannot change it.
-                    Thread delThread = new Thread(() => delTask(delete.Rows[0]));
+                    Thread delThread = new Thread(() => delTask(delDataRow));
                     delThread.Start();
                     SQLite.ExecuteSql(string.Format("DELETE FROM task WHERE id = {0};", btn.DataContext));
                     try
@@ -943,8 +942,8 @@ namespace SolvaRen.PageView
                     DataRow dataRow = item.Row;
                     Common.runningTaskId.Remove(dataRow["id"].ToString());
                     DataTable delete = SQLite.GetDataTable(string.Format("SELECT * FROM task WHERE id = {0};", dataRow["id"]));
-                    delDataRow = delete.Rows[0];
-                    Thread delThread = new Thread(() => delTask(delete.Rows[0]));
+                    DataRow delDataRow = delete.Rows[0];
+                    Thread delThread = new Thread(() => delTask(delDataRow));
                     delThread.Start();
                     SQLite.ExecuteSql(string.Format("DELETE FROM task WHERE id = {0};", dataRow["id"]));
                     try

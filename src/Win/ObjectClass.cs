@@ -268,13 +268,14 @@ namespace SolvaRen.Win
                 DataTable newDt = nowDt.Clone();
 
                 int ini = 0;
+                string keyPattern = Regex.Escape(queryKey);
 
                 while (ini < nowDt.Rows.Count)
                 {
                     // Each field is tried only when the one before it failed, so a row is added at
                     // most once.
                     Match m = Regex.Match(nowDt.Rows[ini]["order_number"].ToString(),
-                                   Regex.Escape(queryKey));
+                                   keyPattern);
 
                     if (m.Length > 0)
                     {
@@ -283,7 +284,7 @@ namespace SolvaRen.Win
                     else
                     {
                         m = Regex.Match(nowDt.Rows[ini]["company"].ToString(),
-                                 Regex.Escape(queryKey));
+                                 keyPattern);
 
                         if (m.Length > 0)
                         {
@@ -292,7 +293,7 @@ namespace SolvaRen.Win
                         else
                         {
                             m = Regex.Match(nowDt.Rows[ini]["info"].ToString(),
-                                 Regex.Escape(queryKey));
+                                 keyPattern);
 
                             if (m.Length > 0)
                             {
@@ -301,7 +302,7 @@ namespace SolvaRen.Win
                             else
                             {
                                 m = Regex.Match(nowDt.Rows[ini]["remark"].ToString(),
-                                 Regex.Escape(queryKey));
+                                 keyPattern);
 
                                 if (m.Length > 0)
                                 {

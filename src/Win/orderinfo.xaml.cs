@@ -374,28 +374,29 @@ namespace SolvaRen.Win
 				// Clone copies the columns, including firstInfo and is_star_str, so the copied
 				// rows need no tableCom pass.
 				var dtnow = dtsource.Clone();
+				// The key is matched as plain text, like the LIKE search a reload builds from it.
+				string keyPattern = Regex.Escape(queryKey);
 				for (int i = 0; i < dtsource.Rows.Count; i++)
 				{
-					// The key is matched as plain text, like the LIKE search a reload builds from it.
-					Match mc = Regex.Match(dtsource.Rows[i]["order_number"].ToString(), Regex.Escape(queryKey));
+					Match mc = Regex.Match(dtsource.Rows[i]["order_number"].ToString(), keyPattern);
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
 						continue;
 					}
-					mc = Regex.Match(dtsource.Rows[i]["company"].ToString(), Regex.Escape(queryKey));
+					mc = Regex.Match(dtsource.Rows[i]["company"].ToString(), keyPattern);
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
 						continue;
 					}
-					mc = Regex.Match(dtsource.Rows[i]["info"].ToString(), Regex.Escape(queryKey));
+					mc = Regex.Match(dtsource.Rows[i]["info"].ToString(), keyPattern);
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
 						continue;
 					}
-					mc = Regex.Match(dtsource.Rows[i]["remark"].ToString(), Regex.Escape(queryKey));
+					mc = Regex.Match(dtsource.Rows[i]["remark"].ToString(), keyPattern);
 					if (mc.Length > 0)
 					{
 						dtnow.Rows.Add(dtsource.Rows[i].ItemArray);
