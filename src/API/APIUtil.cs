@@ -11,7 +11,7 @@ namespace SolvaRen.API
 {
     class APIUtil
     {
-        public static CookieContainer coockie = null;
+        public static CookieContainer cookie = null;
         public static String comUrl = Tool.getConfig("API_URL");
 
         public static JObject userInfo;
@@ -76,7 +76,7 @@ namespace SolvaRen.API
                 Util.Common.login = false;
                 Util.Common.needUpdateRate = false;
                 APIUtil.loginOut();
-                coockie = null;
+                cookie = null;
                 return false;
             }
             else
@@ -127,14 +127,14 @@ namespace SolvaRen.API
             }
             else
             {
-                Common.ZHUZHUYUN_APPPID = (string)res["data"]["appid"];
+                Common.ZHUZHUYUN_APPID = (string)res["data"]["appid"];
                 Common.ZHUZHUYUN_OUTERID = (string)res["data"]["outerid"];
                 return true;
             }
         }
-        public static JObject vipPay(string type, string vipId, string pirce)
+        public static JObject vipPay(string type, string vipId, string price)
         {
-            JObject res = JsonUrl(comUrl + "/vipPay/"+type+"/"+vipId+"/"+pirce, "POST", null, getCookie());
+            JObject res = JsonUrl(comUrl + "/vipPay/"+type+"/"+vipId+"/"+price, "POST", null, getCookie());
             return res;
         }
 
@@ -147,11 +147,11 @@ namespace SolvaRen.API
         }
         public static CookieContainer getCookie()
         {
-            if (coockie == null)
+            if (cookie == null)
             {
-                coockie = new System.Net.CookieContainer();
+                cookie = new System.Net.CookieContainer();
             }
-            return coockie;
+            return cookie;
         }
         public static JObject JsonUrl(string url, string type, JObject jsonData, CookieContainer cookie)
         {

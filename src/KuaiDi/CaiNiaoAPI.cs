@@ -111,9 +111,9 @@ namespace SolvaRen.KuaiDi
                 {
                     logisticsType = "运输中";
                 }
-                foreach (JObject tiemOrder in orderArr)
+                foreach (JObject entry in orderArr)
                 {
-                    info += tiemOrder["opTime"].ToString() + " | " + string.Format("【{0}】", tiemOrder["scanType"]) + tiemOrder["memo"]?.ToString() + "\n\n";
+                    info += entry["opTime"].ToString() + " | " + string.Format("【{0}】", entry["scanType"]) + entry["memo"]?.ToString() + "\n\n";
                 }
                 //设置物流状态
                 if (info.IndexOf("退回") != -1)
@@ -314,10 +314,10 @@ namespace SolvaRen.KuaiDi
                 }
                 for (int i=orderArr.Count-1;i>=0;i--)
                 {
-                    JObject tiemOrder = orderArr[i] as JObject;
-                    DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(tiemOrder["time"].ToString())).LocalDateTime;
+                    JObject entry = orderArr[i] as JObject;
+                    DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(entry["time"].ToString())).LocalDateTime;
                     string zhonghexintime = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
-                    info += zhonghexintime + " | " + tiemOrder["areaName"]?.ToString() + " " + tiemOrder["desc"]?.ToString() + "\n\n";
+                    info += zhonghexintime + " | " + entry["areaName"]?.ToString() + " " + entry["desc"]?.ToString() + "\n\n";
                 }
                 if (info.IndexOf("退回") != -1)
                 {
@@ -488,10 +488,10 @@ namespace SolvaRen.KuaiDi
                 JArray itemJsonData=JArray.Parse(jsonDataStr);
                 string info = "";
                 string logisticsType = "";
-                string zhonliang= "无";
+                string zhongliang= "无";
                 if (itemJsonData[0]["weight"] != null)
                 {
-                    zhonliang = itemJsonData[0]["weight"].ToString();
+                    zhongliang = itemJsonData[0]["weight"].ToString();
                 }
                 if (itemJsonData[itemJsonData.Count - 1]["processInfo"].ToString().IndexOf("签收") != -1)
                 {
@@ -507,8 +507,8 @@ namespace SolvaRen.KuaiDi
                 }
                 for (int i = itemJsonData.Count-1; i > -1; i--)
                 {
-                    JObject tiemOrder = itemJsonData[i] as JObject;
-                    info += tiemOrder["upload_Time"].ToString() + " | " + tiemOrder["processInfo"]?.ToString() + "\n\n";
+                    JObject entry = itemJsonData[i] as JObject;
+                    info += entry["upload_Time"].ToString() + " | " + entry["processInfo"]?.ToString() + "\n\n";
                 }
                 if (info.IndexOf("退回") != -1)
                 {
@@ -544,7 +544,7 @@ namespace SolvaRen.KuaiDi
                             Tool.resetInfoStr(itemJsonData[0]["upload_Time"]),/*发货时间*/
                             Tool.resetInfoStr(itemJsonData[itemJsonData.Count - 1]["upload_Time"]),
                             Tool.resetInfoStr(time_com),
-                            zhonliang.Replace("'", "''"),
+                            zhongliang.Replace("'", "''"),
                             Tool.resetInfoStr(send_time_to_now),
                             Tool.resetInfoStr(new_time_to_now),
                             Tool.resetInfoStr(orderNumberStr)

@@ -19,15 +19,15 @@ namespace SolvaRen.KuaiDi
             string timeStampStr = Tool.GetTimeStamp(false);
 
             JObject bizObj = new JObject();
-            JArray mailArry = new JArray();
+            JArray mailArray = new JArray();
             foreach (string item in orderList)
             {
                 JObject one = new JObject();
                 one["mailNo"] = item;
                 one["phoneLastNumber"] = phoneStr;
-                mailArry.Add(one);
+                mailArray.Add(one);
             }
-            bizObj["mailInfoList"] = mailArry;
+            bizObj["mailInfoList"] = mailArray;
             string bizStr = bizObj.ToString();
 
             string digestStr = bizStr + appKey + timeStampStr;
@@ -53,8 +53,8 @@ namespace SolvaRen.KuaiDi
             writer.Write(payload, 0, payload.Length);
             writer.Close();
 
-            using HttpWebResponse webReponse = (HttpWebResponse)webRequest.GetResponse();
-            using StreamReader sr = new StreamReader(webReponse.GetResponseStream(), Encoding.UTF8);
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using StreamReader sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
             string resultStr = sr.ReadToEnd();
 
             return resultStr;

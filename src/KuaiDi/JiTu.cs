@@ -51,8 +51,8 @@ namespace SolvaRen.KuaiDi
             writer.Write(payload, 0, payload.Length);
             writer.Close();
 
-            using HttpWebResponse webReponse = (HttpWebResponse)webRequest.GetResponse();
-            using StreamReader sr = new StreamReader(webReponse.GetResponseStream(), Encoding.UTF8);
+            using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
+            using StreamReader sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
             string resultStr = sr.ReadToEnd();
 
             return resultStr;

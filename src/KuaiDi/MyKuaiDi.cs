@@ -53,8 +53,8 @@ namespace SolvaRen.KuaiDi
             {
                 Thread thread = new Thread(rateUpdate);
                 thread.Start();
-                Thread CheckTread = new Thread(startQuery);
-                CheckTread.Start();
+                Thread checkThread = new Thread(startQuery);
+                checkThread.Start();
             }
         }
 
@@ -63,7 +63,7 @@ namespace SolvaRen.KuaiDi
             //一旦开始就会开始记录
             if (dataRow["complete_time"].ToString().Equals("等待检查"))
             {
-                SQLite.createSQLTabel(taskId);
+                SQLite.createSQLTable(taskId);
 
                 string[] or = dataRow["order_text"].ToString().Split('\n');
                 or = or.Take(or.Count() - 1).ToArray();
@@ -145,7 +145,7 @@ namespace SolvaRen.KuaiDi
 
                         try
                         {
-                            oneceHTTPQuery(copyTempOrderCountList);
+                            onceHTTPQuery(copyTempOrderCountList);
                         }
                         catch (Exception e)
                         {
@@ -169,7 +169,7 @@ namespace SolvaRen.KuaiDi
             }
         }
 
-        public void oneceHTTPQuery(List<string> orderList)
+        public void onceHTTPQuery(List<string> orderList)
         {
             bool isEx = false;
             Exception e = null;

@@ -10,16 +10,16 @@ namespace SolvaRen.PageView
     /// </summary>
     public partial class ForgetPage : Page
     {
-        private MainWindow parentWindows;
-        public ForgetPage(MainWindow parentWindows)
+        private MainWindow parentWindow;
+        public ForgetPage(MainWindow parentWindow)
         {
             InitializeComponent();
-            this.parentWindows = parentWindows;
+            this.parentWindow = parentWindow;
 
             // Going back re-enables the code button so a new code can be requested next time.
             backButton.Click += (s, e) =>
             {
-                this.parentWindows.changePage("login");
+                this.parentWindow.changePage("login");
                 getCodeButton.Content = "验证码";
                 getCodeButton.IsEnabled = true;
             };
@@ -49,7 +49,7 @@ namespace SolvaRen.PageView
             {
                 return;
             }
-            parentWindows.changePage("login");
+            parentWindow.changePage("login");
             getCodeButton.Content = "验证码";
             getCodeButton.IsEnabled = true;
         }

@@ -11,13 +11,13 @@ namespace SolvaRen.PageView
 {
     public partial class LoginPage : System.Windows.Controls.Page
     {
-        public LoginPage(MainWindow parentWindows)
+        public LoginPage(MainWindow parentWindow)
         {
             InitializeComponent();
 
-            this.parentWindows = parentWindows;
-            regiterButton.Click += (s, e) => { this.parentWindows.changePage("regiter"); };
-            forgetPsw.Click += (s, e) => { this.parentWindows.changePage("forget"); };
+            this.parentWindow = parentWindow;
+            regiterButton.Click += (s, e) => { this.parentWindow.changePage("regiter"); };
+            forgetPsw.Click += (s, e) => { this.parentWindow.changePage("forget"); };
             loginButton.Click += (s, e) => { checkLogin(); };
 
             if (int.Parse(Tool.getConfig("REMENBER_PSW")) == 1 && !Tool.getConfig("REMENBER_VALUE").Equals(""))
@@ -51,7 +51,7 @@ namespace SolvaRen.PageView
                 {
                     MessageBox.Show(loginRes["message"].ToString(), "提示");
 
-                    parentWindows.changePage("login");
+                    parentWindow.changePage("login");
                 }));
                 this.Dispatcher.Invoke(new Action(() =>
                 {
@@ -70,7 +70,7 @@ namespace SolvaRen.PageView
                     {
                         MessageBox.Show("用户信息获取异常，请尝试重新登录", "提示");
 
-                        parentWindows.changePage("login");
+                        parentWindow.changePage("login");
                     }));
                     return;
                 }
@@ -80,7 +80,7 @@ namespace SolvaRen.PageView
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         MessageBox.Show("用户三方信息获取异常", "提示");
-                        parentWindows.changePage("login");
+                        parentWindow.changePage("login");
                     }));
                     return;
                 }
@@ -89,29 +89,29 @@ namespace SolvaRen.PageView
                 try
                 {
                     Dictionary<string, string> BodyData = new Dictionary<string, string>();
-                    string PostUrl = Tool.getConfig("ZHUZHUYUN_URL") + "/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
-                    string Postresult = HttpUtil.Post(PostUrl, BodyData, Common.coocik);
+                    string PostUrl = Tool.getConfig("ZHUZHUYUN_URL") + "/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
+                    string Postresult = HttpUtil.Post(PostUrl, BodyData, Common.cookie);
                 }
                 catch
                 {
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         MessageBox.Show("网络异常", "提示");
-                        parentWindows.changePage("login");
+                        parentWindow.changePage("login");
                     }));
                     return;
                 }
 
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    parentWindows.changePage("mainMenu");
+                    parentWindow.changePage("mainMenu");
                 }));
             }
         }
 
         public void checkLogin()
         {
-            parentWindows.changePage("loadding");
+            parentWindow.changePage("loadding");
 
             Thread task = new Thread(loginTask);
             username = usernameTextBox.Text;
@@ -143,7 +143,7 @@ namespace SolvaRen.PageView
             }
         }
 
-        private MainWindow parentWindows;
+        private MainWindow parentWindow;
         private string psw;
         private string username;
     }

@@ -19,12 +19,12 @@ namespace SolvaRen.PageView
 {
     public partial class MenuPage : Page
     {
-        private MainWindow parentWindows = null;
+        private MainWindow parentWindow = null;
         private DataTable dt = null;
-        private int refulshUIFlag = 0;
-        public MenuPage(MainWindow parentWindows)
+        private int refreshUIFlag = 0;
+        public MenuPage(MainWindow parentWindow)
         {
-            this.parentWindows = parentWindows;
+            this.parentWindow = parentWindow;
             InitializeComponent();
             dataGrid.AutoGenerateColumns = false;
             outLogin.Click += delegate (object s, RoutedEventArgs e)
@@ -34,14 +34,14 @@ namespace SolvaRen.PageView
                 Common.login = false;
                 Common.needUpdateRate = false;
                 APIUtil.loginOut();
-                APIUtil.coockie = null;
-                this.parentWindows.changePage("login");
+                APIUtil.cookie = null;
+                this.parentWindow.changePage("login");
             };
             addOrder.Click += delegate (object s, RoutedEventArgs e)
             {
                 if (!APIUtil.getUserInfo())
                 {
-                    this.parentWindows.changePage("login");
+                    this.parentWindow.changePage("login");
                 }
                 else
                 {
@@ -159,7 +159,7 @@ namespace SolvaRen.PageView
                     Console.WriteLine("旧版本兼容：task_star 表已有 phone_number 字段");
                 }
 
-                SQLite.createSQLStarTabel();
+                SQLite.createSQLStarTable();
             }
 
 
@@ -175,8 +175,8 @@ namespace SolvaRen.PageView
             Thread updateThread = new Thread(new ThreadStart(queryTaskName));
             updateThread.Start();
 
-            Thread refulshThread = new Thread(new ThreadStart(refulshUI));
-            refulshThread.Start();
+            Thread refreshThread = new Thread(new ThreadStart(refreshUI));
+            refreshThread.Start();
         }
 
         public void init()
@@ -190,7 +190,7 @@ namespace SolvaRen.PageView
             });
         }
 
-        public void refulshUI()
+        public void refreshUI()
         {
             while (true)
             {
@@ -208,17 +208,17 @@ namespace SolvaRen.PageView
 
                     // While any task is running the flag is reset to 2. Once none run, the list
                     // reloads two more times, 3 seconds apart, before refreshing stops.
-                    refulshUIFlag = 2;
+                    refreshUIFlag = 2;
                     this.Dispatcher.Invoke(() =>
                     {
                         init();
                     });
                 }
-                else if (refulshUIFlag > 0)
+                else if (refreshUIFlag > 0)
                 {
                     // 检查完后继续一次刷新列表，避免没有更新到列表
-                    refulshUIFlag--;
-                    Console.WriteLine("列表刷新flag次数标记：" + refulshUIFlag.ToString());
+                    refreshUIFlag--;
+                    Console.WriteLine("列表刷新flag次数标记：" + refreshUIFlag.ToString());
                     this.Dispatcher.Invoke(() =>
                     {
                         init();
@@ -312,7 +312,7 @@ namespace SolvaRen.PageView
                             else
                             {
                                 if (is_quicken.Equals("未开始")) // 创建逻辑
-                                    newZhuZhuCreatTask(dt.Rows[i]);
+                                    newZhuZhuCreateTask(dt.Rows[i]);
                                 else // 查询逻辑
                                 {
                                     newQueryTask(dt.Rows[i]);
@@ -349,12 +349,12 @@ namespace SolvaRen.PageView
             e.Row.Header = e.Row.GetIndex() + 1;
         }
 
-        public void newZhuZhuCreatTask(DataRow dataRow)
+        public void newZhuZhuCreateTask(DataRow dataRow)
         {
             // 第一次发送时触发创建任务
             #region 创建任务
             Dictionary<string, string> paraCreate = new Dictionary<string, string>();
-            paraCreate.Add("appid", Common.ZHUZHUYUN_APPPID);
+            paraCreate.Add("appid", Common.ZHUZHUYUN_APPID);
             paraCreate.Add("outerid", Common.ZHUZHUYUN_OUTERID);
             paraCreate.Add("zffs", "jinbi");
             paraCreate.Add("isBackTaskName", "yes");
@@ -387,7 +387,7 @@ namespace SolvaRen.PageView
             string createResultStr = "";
             try
             {
-                createResultStr = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/mini/create/", paraCreate, Common.coocik);
+                createResultStr = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/mini/create/", paraCreate, Common.cookie);
             }
             catch
             {
@@ -441,7 +441,7 @@ namespace SolvaRen.PageView
                                 complete_time = '...' WHERE id = {1};", sqlText(jsonObj["msg"]), dataRow["id"]));
 
                 //创建明细表
-                SQLite.createSQLTabel(dataRow["id"].ToString());
+                SQLite.createSQLTable(dataRow["id"].ToString());
                 string[] tmpStrList = dataRow["order_text"].ToString().Split('\n');
                 // Drops the last element of the split because order_text is expected to end with a
                 // newline, as the text built in btn_reload does: "A\nB\n" splits to A, B and an
@@ -476,7 +476,7 @@ namespace SolvaRen.PageView
             para.Add("taskname", dataRow["task_name"].ToString());
             try
             {
-                string temp = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/TaskList.aspx", para, Common.coocik);
+                string temp = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/TaskList.aspx", para, Common.cookie);
                 Console.WriteLine(temp);
                 JObject jsonObj = JObject.Parse(temp);
                 // A reply saying the task is already expedited also counts as success, so the
@@ -507,14 +507,14 @@ namespace SolvaRen.PageView
             // 接收 item
             Dictionary<string, string> paraSel = new Dictionary<string, string>();
             paraSel.Add("act", "progress");
-            paraSel.Add("appid", Common.ZHUZHUYUN_APPPID);
+            paraSel.Add("appid", Common.ZHUZHUYUN_APPID);
             paraSel.Add("outerid", Common.ZHUZHUYUN_OUTERID);
             paraSel.Add("pageno", "1");
             paraSel.Add("taskname", oneTaskName);
             string allInfoStr = "";
             try
             {
-                allInfoStr = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/mini/select/", paraSel, Common.coocik);
+                allInfoStr = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/mini/select/", paraSel, Common.cookie);
             }
             catch
             {
@@ -546,7 +546,7 @@ namespace SolvaRen.PageView
             }
 
             string downUrl = Tool.getConfig("ZHUZHUYUN_URL") + "/Export.aspx?taskname=" + oneTaskName + "&tabi=0&com=shentong&his=no&sort=";
-            string tempPath = HttpUtil.HttpDownloadTempFile("tempExcel.xlsx", downUrl, Common.coocik);
+            string tempPath = HttpUtil.HttpDownloadTempFile("tempExcel.xlsx", downUrl, Common.cookie);
 
             // excel 读取和读取到数据库
             using IWorkbook workbook = WorkbookFactory.Create(tempPath);
@@ -683,7 +683,7 @@ namespace SolvaRen.PageView
             }
             if (!APIUtil.getUserInfo())
             {
-                this.parentWindows.changePage("login");
+                this.parentWindow.changePage("login");
                 return;
             }
             new OrderInfo(dbItem).ShowDialog();
@@ -708,7 +708,7 @@ namespace SolvaRen.PageView
         {
             if (!APIUtil.getUserInfo())
             {
-                this.parentWindows.changePage("login");
+                this.parentWindow.changePage("login");
                 return;
             }
             Button btn = sender as Button;
@@ -730,7 +730,7 @@ namespace SolvaRen.PageView
             }
             // 开始进行重新创建任务
             DataTable tempTable = null;
-            string cuochaType = "全部重查";
+            string chongchaType = "全部重查";
             // Index 0 takes every number. The others filter the old item table by type or by
             // record count; index 3, for example, takes numbers with fewer than 3 records. The
             // chosen label becomes the new task's remark.
@@ -740,35 +740,35 @@ namespace SolvaRen.PageView
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId);
                     break;
                 case 1:
-                    cuochaType = "无物流重查";
+                    chongchaType = "无物流重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where type = '无物流';");
                     break;
                 case 2:
-                    cuochaType = "仅1条的重查";
+                    chongchaType = "仅1条的重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where info_count = 1;");
                     break;
                 case 3:
-                    cuochaType = "3条以下重查";
+                    chongchaType = "3条以下重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where info_count < 3;");
                     break;
                 case 4:
-                    cuochaType = "5条以下重查";
+                    chongchaType = "5条以下重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where info_count < 5;");
                     break;
                 case 5:
-                    cuochaType = "运输中重查";
+                    chongchaType = "运输中重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where type = '运输中';");
                     break;
                 case 6:
-                    cuochaType = "已签收重查";
+                    chongchaType = "已签收重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where type = '已签收';");
                     break;
                 case 7:
-                    cuochaType = "代收件重查";
+                    chongchaType = "代收件重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where type = '代收';");
                     break;
                 case 8:
-                    cuochaType = "异常件重查";
+                    chongchaType = "异常件重查";
                     tempTable = SQLite.GetDataTable("select order_number from task_item_" + oldTaskId + " where type = '异常件'");
                     break;
             }
@@ -781,13 +781,13 @@ namespace SolvaRen.PageView
             {
                 AllOrders = AllOrders + tempTable.Rows[i]["order_number"]?.ToString() + "\n";
             }
-            string pp = "无";
+            string phone = "无";
             if (tempTable.Columns.Contains("phone_number"))
             {
-                pp = tempTable.Rows[0]["phone_number"].ToString();
+                phone = tempTable.Rows[0]["phone_number"].ToString();
             }
 
-            JObject logRes = APIUtil.pushSearchOrderLog(tempTable.Rows.Count, redbItem["company"].ToString(), AllOrders, pp);
+            JObject logRes = APIUtil.pushSearchOrderLog(tempTable.Rows.Count, redbItem["company"].ToString(), AllOrders, phone);
 
             // The new task is stored only if the log call reports success. Otherwise its message
             // is shown and nothing is written.
@@ -820,7 +820,7 @@ namespace SolvaRen.PageView
                                 VALUES ('{0}','{1}', '{2}',{3},
                                 '0%' , '{4}',
                                 '{5}', '{6}','{7}','等待检查','{8}','{9}','{10}');", currentTimeStr, sqlText(redbItem["company_code"]),
-                sqlText(redbItem["company"]), tempTable.Rows.Count, sqlText(redbItem["pay_info"]), cuochaType,
+                sqlText(redbItem["company"]), tempTable.Rows.Count, sqlText(redbItem["pay_info"]), chongchaType,
                 sqlText(reTaskId), sqlText(AllOrders.Replace(" ", "")), sqlText(redbItem["phone_text"]), sqlText(Common.userPhone), tempIsVip));
 
             MessageBox.Show("重查任务创建成功，已加入查询队列", "提示");
@@ -874,7 +874,7 @@ namespace SolvaRen.PageView
             para.Add("taskname", delDataRow["task_name"].ToString());
             try
             {
-                string temp = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/TaskList.aspx", para, Common.coocik);
+                string temp = HttpUtil.Post(Tool.getConfig("ZHUZHUYUN_URL") + "/TaskList.aspx", para, Common.cookie);
                 Console.WriteLine(temp);
                 Console.WriteLine("云端任务已删除");
             }

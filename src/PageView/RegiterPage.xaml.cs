@@ -8,14 +8,14 @@ namespace SolvaRen.PageView
 {
     public partial class RegiterPage : Page
     {
-        public RegiterPage(MainWindow parentWindows)
+        public RegiterPage(MainWindow parentWindow)
         {
             InitializeComponent();
 
-            this.parentWindows = parentWindows;
+            this.parentWindow = parentWindow;
             backButton.Click += (s, e) => 
             {
-                this.parentWindows.changePage("login");
+                this.parentWindow.changePage("login");
                 getCodeButton.Content = "验证码";
                 getCodeButton.IsEnabled = true;
             };
@@ -45,12 +45,12 @@ namespace SolvaRen.PageView
             }
             else
             {
-                parentWindows.changePage("login");
+                parentWindow.changePage("login");
                 getCodeButton.Content = "验证码";
                 getCodeButton.IsEnabled = true;
             }
         }
 
-        private MainWindow parentWindows;
+        private MainWindow parentWindow;
     }
 }

@@ -14,8 +14,8 @@ namespace SolvaRen.Util
         public static bool needUpdateComTable = false;
         public static bool close = false;
         public static List<string> runningTaskId = new List<string>();
-        public static string ZHUZHUYUN_APPPID = "";
+        public static string ZHUZHUYUN_APPID = "";
         public static string ZHUZHUYUN_OUTERID = "";
-        public static CookieContainer coocik = new CookieContainer();
+        public static CookieContainer cookie = new CookieContainer();
     }
 }

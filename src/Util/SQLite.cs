@@ -145,12 +145,12 @@ namespace SolvaRen.Util
             }
         }
 
-        public static void createSQLTabel(string taskId)
+        public static void createSQLTable(string taskId)
         {
             ExecuteSql("CREATE TABLE IF NOT EXISTS task_item_" + taskId + itemColumns);
         }
 
-        public static void createSQLStarTabel()
+        public static void createSQLStarTable()
         {
             ExecuteSql(schema[1]);
         }

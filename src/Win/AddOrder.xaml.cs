@@ -272,7 +272,7 @@ namespace SolvaRen.Win
             string result = "";
             try
             {
-                result = HttpUtil.Post("http://yun.taskhost.example/AddNewTask.aspx", parameters, Common.coocik);
+                result = HttpUtil.Post("http://yun.taskhost.example/AddNewTask.aspx", parameters, Common.cookie);
             }
             catch
             {
@@ -314,7 +314,7 @@ namespace SolvaRen.Win
                 string result2 = "";
                 try
                 {
-                    result2 = HttpUtil.Post("http://yun.taskhost.example/TaskList.aspx", parameters, Common.coocik);
+                    result2 = HttpUtil.Post("http://yun.taskhost.example/TaskList.aspx", parameters, Common.cookie);
                 }
                 catch
                 {
@@ -357,7 +357,7 @@ namespace SolvaRen.Win
                         parameters.Add("taskname", taskName);
                         try
                         {
-                            result = HttpUtil.Post("http://yun.taskhost.example/TaskList.aspx", parameters, Common.coocik);
+                            result = HttpUtil.Post("http://yun.taskhost.example/TaskList.aspx", parameters, Common.cookie);
                         }
                         catch
                         {

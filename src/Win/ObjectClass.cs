@@ -581,9 +581,9 @@ namespace SolvaRen.Win
             if (payQCode.isOK)
             {
                 Close();
-                UserInfo _userIfo = new UserInfo();
-                if (_userIfo.isOK)
-                    _userIfo.ShowDialog();   
+                UserInfo userInfo = new UserInfo();
+                if (userInfo.isOK)
+                    userInfo.ShowDialog();   
             }
         }
 

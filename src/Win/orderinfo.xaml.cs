@@ -473,13 +473,13 @@ namespace SolvaRen.Win
 				// A reset statement is queued for every row of the "全部" tab. Rows outside the
 				// scanned tab therefore end up with both flags NULL, while scanned rows get new
 				// values later in the list.
-				DataTable dtoo = viewDtArr[0];
+				DataTable allDt = viewDtArr[0];
 				List<string> orderArr = new List<string>();
 
 				//重置数据库状态
-				for (int i = 0; i < dtoo.Rows.Count; i++)
+				for (int i = 0; i < allDt.Rows.Count; i++)
 				{
-					sqlArr.Add(string.Format(@"UPDATE 'task_item_{0}' SET delay_info = null , cuofen_info = null WHERE id = {1};", orderRowInfo["id"], dtoo.Rows[i]["id"]));
+					sqlArr.Add(string.Format(@"UPDATE 'task_item_{0}' SET delay_info = null , cuofen_info = null WHERE id = {1};", orderRowInfo["id"], allDt.Rows[i]["id"]));
 				}
 
 				// Only the rows of the currently selected tab are scanned.
@@ -513,8 +513,8 @@ namespace SolvaRen.Win
 							//不包含符号|的，拼到上一个数组
 							if (newinfoArr.Count > 0)
 							{
-								int incVaule = newinfoArr.Count - 1;
-								newinfoArr[incVaule] = newinfoArr[incVaule].ToString() + info;
+								int incValue = newinfoArr.Count - 1;
+								newinfoArr[incValue] = newinfoArr[incValue].ToString() + info;
 							}
 						}
 						else
@@ -578,7 +578,7 @@ namespace SolvaRen.Win
 						string[] cuofen_modelArr = cuofen_model.Split('\n');
 						//正则替换
 						string jsonInfoStrRe = jsonInfoStr.Replace(" ", "");
-                        JObject resutSum = new JObject();
+                        JObject resultSum = new JObject();
 						Dictionary<string, int> keyCount = new Dictionary<string, int>();
 						string cuofenMsg;
 						// With an empty misroute pattern this whole check is skipped, and
@@ -605,10 +605,10 @@ namespace SolvaRen.Win
 										// 11:00, the 10:15 hit is dropped (15 minutes) and the
 										// 11:00 hit is counted (60 minutes), giving 2.
 										string key = item.Value;
-										if (resutSum[key] != null)
+										if (resultSum[key] != null)
 										{
 											//如果已经包含
-											JArray raw = (JArray)resutSum[key];
+											JArray raw = (JArray)resultSum[key];
 											bool isBreak = false;
 											foreach (string jarrItem in raw)
 											{
@@ -626,7 +626,7 @@ namespace SolvaRen.Win
 												continue;
 											}
 											raw.Add(time);
-											resutSum[key] = raw;
+											resultSum[key] = raw;
 											keyCount[key]++;
 
 										}
@@ -635,7 +635,7 @@ namespace SolvaRen.Win
 											keyCount.Add(key, 1);
 											JArray raw = new JArray();
 											raw.Add(time);
-											resutSum[key] = raw;
+											resultSum[key] = raw;
 										}
 									}
 								}

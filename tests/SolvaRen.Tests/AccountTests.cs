@@ -14,7 +14,7 @@ namespace SolvaRen.Tests
         internal static string NewUser(string password)
         {
             string phone = "139" + Random.Shared.Next(10000000, 100000000);
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             Assert.True((bool)APIUtil.registerPhoneCode(phone)["success"]);
             Assert.True((bool)APIUtil.register(AccountApi.TextedCode(phone), phone, password)["success"]);
             return phone;
@@ -23,7 +23,7 @@ namespace SolvaRen.Tests
         /// <summary>Signs in as LoginPage.loginTask does, in a fresh session.</summary>
         internal static void SignIn(string phone, string password)
         {
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             JObject res = APIUtil.login(phone, password);
             Assert.True((bool)res["success"], (string)res["message"]);
             APIUtil.token = res["data"]["token"].ToString();
@@ -33,7 +33,7 @@ namespace SolvaRen.Tests
         public void SignInWithRightAndWrongPassword()
         {
             string phone = NewUser("secret1");
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             JObject wrong = APIUtil.login(phone, "secret2");
             Assert.False((bool)wrong["success"]);
             Assert.Contains("密码", (string)wrong["message"]);
@@ -44,7 +44,7 @@ namespace SolvaRen.Tests
 
             SignIn(phone, "secret1");
             Assert.True(APIUtil.getZhuZhuYunKey());
-            Assert.NotEqual("", Common.ZHUZHUYUN_APPPID);
+            Assert.NotEqual("", Common.ZHUZHUYUN_APPID);
             Assert.NotEqual("", Common.ZHUZHUYUN_OUTERID);
             Assert.NotEqual("", APIUtil.getConfigKeyRemark("登录界面左边内容"));
             Assert.NotEqual("", APIUtil.getConfigKeyRemark("登录界面右边内容"));
@@ -60,7 +60,7 @@ namespace SolvaRen.Tests
         public void RegisterWithTextedCode()
         {
             string phone = "138" + Random.Shared.Next(10000000, 100000000);
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             Assert.True((bool)APIUtil.registerPhoneCode(phone)["success"]);
             string code = AccountApi.TextedCode(phone);
             JObject wrong = APIUtil.register(code == "111111" ? "222222" : "111111", phone, "secret1");
@@ -74,7 +74,7 @@ namespace SolvaRen.Tests
         public void ResetPasswordWithTextedCode()
         {
             string phone = NewUser("before1");
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             Assert.True((bool)APIUtil.forgetPhoneCode(phone)["success"]);
             string code = AccountApi.TextedCode(phone);
             JObject wrong = APIUtil.forget(code == "111111" ? "222222" : "111111", phone, "after12");

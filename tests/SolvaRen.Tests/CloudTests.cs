@@ -30,13 +30,13 @@ namespace SolvaRen.Tests
         {
             AccountTests.SignIn(AccountTests.NewUser("secret1"), "secret1");
             Assert.True(APIUtil.getZhuZhuYunKey());
-            Common.coocik = new CookieContainer();
-            JObject hi = Post("/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID, Common.coocik);
+            Common.cookie = new CookieContainer();
+            JObject hi = Post("/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID, Common.cookie);
             Assert.Equal(1, (int)hi["code"]);
         }
 
         private static JObject Progress(string task, CookieContainer cookie) =>
-            Post("/mini/select/", cookie, "act", "progress", "appid", Common.ZHUZHUYUN_APPPID, "outerid", Common.ZHUZHUYUN_OUTERID, "pageno", "1", "taskname", task);
+            Post("/mini/select/", cookie, "act", "progress", "appid", Common.ZHUZHUYUN_APPID, "outerid", Common.ZHUZHUYUN_OUTERID, "pageno", "1", "taskname", task);
 
         /// <summary>Polls progress until 100 (it must never go back), then reads the task's export.</summary>
         private static ISheet RunToExport(string task, CookieContainer cookie)
@@ -77,9 +77,9 @@ namespace SolvaRen.Tests
         public void TaskRunsFromCreateToExportAndDelete()
         {
             SignedInUser();
-            CookieContainer cookie = Common.coocik;
+            CookieContainer cookie = Common.cookie;
             string known = AddWaybill("申通"), unknown = "NOSUCH" + Random.Shared.Next(100000, 999999);
-            JObject created = Post("/mini/create/", cookie, "appid", Common.ZHUZHUYUN_APPPID, "outerid", Common.ZHUZHUYUN_OUTERID,
+            JObject created = Post("/mini/create/", cookie, "appid", Common.ZHUZHUYUN_APPID, "outerid", Common.ZHUZHUYUN_OUTERID,
                 "zffs", "jinbi", "isBackTaskName", "yes", "kdgs", "shentong", "kddhs", known + "," + unknown + ",");
             Assert.Equal(1, (int)created["code"]);
             string task = created["msg"].ToString();

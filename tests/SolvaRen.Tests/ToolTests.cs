@@ -20,7 +20,7 @@ namespace SolvaRen.Tests
         static string Items(params (string info, string type)[] rows)
         {
             string id = (next++).ToString();
-            SQLite.createSQLTabel(id);
+            SQLite.createSQLTable(id);
             SQLite.ExecuteSqlTran(rows.Select((r, i) => string.Format(
                 "INSERT INTO task_item_{0}(order_number, state, info, type) VALUES ('N{1}', '1', '{2}', '{3}');", id, i, r.info, r.type)).ToList());
             return id;
