@@ -53,7 +53,7 @@ namespace SolvaRen.API
         }
         public static  void loginOut()
         {
-             JObject res = JsonUrl(comUrl + "/loginOut", "POST", null, getCookie());
+             JsonUrl(comUrl + "/loginOut", "POST", null, getCookie());
         }
         public static bool getUserInfo()
         {
@@ -63,18 +63,18 @@ namespace SolvaRen.API
              bool success = true;
             if (!(bool)res["success"])
             {
-                MessageBox.Show((res["message"]).ToString(), "提示");
+                MessageBox.Show(res["message"].ToString(), "提示");
                 success = false;
             }
             else
             {
                 userInfo = (JObject)res["data"];
-                Util.Common.userPhone = userInfo["phone"].ToString();
+                Common.userPhone = userInfo["phone"].ToString();
             }
             if (!success)
             {
-                Util.Common.login = false;
-                Util.Common.needUpdateRate = false;
+                Common.login = false;
+                Common.needUpdateRate = false;
                 APIUtil.loginOut();
                 cookie = null;
                 return false;
@@ -98,8 +98,7 @@ namespace SolvaRen.API
         }
         public static JObject getVipMenu()
         {
-            JObject res = JsonUrl(comUrl + "/getVipMenu", "POST", null, getCookie());
-            return res;
+            return JsonUrl(comUrl + "/getVipMenu", "POST", null, getCookie());
         }
         public static string getConfigKeyRemark(string key)
         {
@@ -115,8 +114,7 @@ namespace SolvaRen.API
         }
         public static JObject getVipOrder()
         {
-            JObject res = JsonUrl(comUrl + "/getVipOrder", "POST", null, getCookie());
-            return res;
+            return JsonUrl(comUrl + "/getVipOrder", "POST", null, getCookie());
         }
         public static bool getZhuZhuYunKey()
         {
@@ -134,8 +132,7 @@ namespace SolvaRen.API
         }
         public static JObject vipPay(string type, string vipId, string price)
         {
-            JObject res = JsonUrl(comUrl + "/vipPay/"+type+"/"+vipId+"/"+price, "POST", null, getCookie());
-            return res;
+            return JsonUrl(comUrl + "/vipPay/"+type+"/"+vipId+"/"+price, "POST", null, getCookie());
         }
 
         public static JObject login(string phone, string password)
@@ -149,7 +146,7 @@ namespace SolvaRen.API
         {
             if (cookie == null)
             {
-                cookie = new System.Net.CookieContainer();
+                cookie = new CookieContainer();
             }
             return cookie;
         }
@@ -166,7 +163,7 @@ namespace SolvaRen.API
             {
                 if (jsonData!=null)
                 {
-                    byte[] payload = UTF8Encoding.UTF8.GetBytes(jsonData.ToString());
+                    byte[] payload = Encoding.UTF8.GetBytes(jsonData.ToString());
                     request.ContentLength = payload.Length;
                     using (Stream writer = request.GetRequestStream())
                     {
@@ -176,7 +173,7 @@ namespace SolvaRen.API
                 }
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 Stream s = response.GetResponseStream();
-                using (StreamReader sr = new StreamReader(s, UTF8Encoding.UTF8))
+                using (StreamReader sr = new StreamReader(s, Encoding.UTF8))
                 {
                     result = sr.ReadToEnd();
                 }

@@ -45,8 +45,7 @@ namespace SolvaRen.KuaiDi
                 wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                 Result = wc.UploadValues(URL, "POST", param);
             }
-            string dfcontent = System.Text.Encoding.UTF8.GetString(Result);
-            return dfcontent;
+            return Encoding.UTF8.GetString(Result);
         }
         public static string shenTongCalculateDigest(string content, string secretKey)
         {
@@ -54,17 +53,14 @@ namespace SolvaRen.KuaiDi
 	        MD5 md5 = MD5.Create();
 	        byte[] val_byte = Encoding.GetEncoding("utf-8").GetBytes(str);
 	        byte[] md5_val_byte = md5.ComputeHash(val_byte);
-            string ComputeHash = Convert.ToBase64String(md5_val_byte);
-	        return ComputeHash;
+	        return Convert.ToBase64String(md5_val_byte);
         }
         public static void onceSqlAdd(JObject jsonData, string taskId, List<string> orderListNumber)
         {
             /*执行批量引用*/
             List<string> SqlList = new List<string>();
             /*读取一波时间*/
-            DateTime dateTime = DateTime.Now;
-            dateTime = dateTime.ToLocalTime();
-            string timeStr = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            string timeStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             foreach (string symbol in orderListNumber)
             {
                 JArray orderArr = null;
@@ -167,14 +163,14 @@ namespace SolvaRen.KuaiDi
         public List<string> AliyunSqlList = new List<string>();
         public String onceQuery(List<string> orderList,string phone)
         {
-            string rs = getWebInfo(orderList[0].ToString(),phone);
+            string rs = getWebInfo(orderList[0],phone);
             int i = 0;
             while (i <= 2)
             {
                 if (rs.Equals("{}")){
                     System.Threading.Thread.Sleep(500);
                     i += 1;
-                    rs = getWebInfo(orderList[0].ToString(), phone);
+                    rs = getWebInfo(orderList[0], phone);
                 }else
                 {
                     break;
@@ -216,7 +212,7 @@ namespace SolvaRen.KuaiDi
             if (0 < bodys.Length)
             {
                 byte[] data = Encoding.UTF8.GetBytes(bodys);
-                using (System.IO.Stream stream = httpRequest.GetRequestStream())
+                using (Stream stream = httpRequest.GetRequestStream())
                 {
                     stream.Write(data, 0, data.Length);
                 }
@@ -232,10 +228,9 @@ namespace SolvaRen.KuaiDi
 
             try
             {
-                System.IO.Stream st = httpResponse.GetResponseStream();
-                using System.IO.StreamReader reader = new System.IO.StreamReader(st, Encoding.GetEncoding("utf-8"));
-                string s = reader.ReadToEnd();
-                return s;
+                Stream st = httpResponse.GetResponseStream();
+                using StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8"));
+                return reader.ReadToEnd();
             }
             catch (Exception e)
             {
@@ -249,9 +244,7 @@ namespace SolvaRen.KuaiDi
         public void onceSqlAdd(string jsonDataStr, string taskId, string orderNumberStr)
         {
             /*读取一波时间*/
-            DateTime now = DateTime.Now;
-            now = now.ToLocalTime();
-            string timeStr = now.ToString("yyyy-MM-dd HH:mm:ss");
+            string timeStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             JObject aliJsonData = JObject.Parse(jsonDataStr);
             JArray orderArr = new JArray();
             if (int.Parse(aliJsonData["code"].ToString()) != 200)
@@ -437,9 +430,7 @@ namespace SolvaRen.KuaiDi
             string method = "yto.Marketing.WaybillTrace";//接口方法名
             string format = "JSON";//请求参数的格式（JSON\XML）
             string v = "1.01";//接口版本
-            DateTime dateTime = DateTime.Now;
-            dateTime = dateTime.ToLocalTime();
-            string timestamp = dateTime.ToString("yyyy-MM-dd HH:mm:ss");//时间戳
+            string timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");//时间戳
             string param = "{\"Number\":\"" + orderList[0] + "\"}";//JSON请求参数，具体结构参考api文档
 
             string signString = "app_key" + appkey + "format" + format + "method" + method
@@ -450,19 +441,18 @@ namespace SolvaRen.KuaiDi
             + method + "&format=" + format + "&timestamp=" + timestamp + "&user_id=" + userID + "&v=" + v + "&param=" + param;//拼接请求参数
             byte[] sendData = Encoding.UTF8.GetBytes(sendString);
 
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.ContentType = "application/x-www-form-urlencoded; charset=UTF-8";
             request.Method = "POST";
             request.ContentLength = sendData.Length;
-            System.IO.Stream writer = request.GetRequestStream();//获取用于写入请求数据的Stream对象
+            Stream writer = request.GetRequestStream();//获取用于写入请求数据的Stream对象
             writer.Write(sendData, 0, sendData.Length);
             writer.Close();
             try
             {
                 using HttpWebResponse httpWebResponse = (HttpWebResponse)request.GetResponse();//获取响应的信息
                 using StreamReader readerReadToEnd = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);//从该request对象中流
-                string rs = readerReadToEnd.ReadToEnd();
-                return rs;
+                return readerReadToEnd.ReadToEnd();
             }
             catch(Exception e)
             {
@@ -471,9 +461,7 @@ namespace SolvaRen.KuaiDi
         }
         public void onceSqlAdd(string jsonDataStr, string taskId, string orderNumberStr)
         {
-            DateTime dateTime = DateTime.Now;
-            dateTime = dateTime.ToLocalTime();
-            string timeStr = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            string timeStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             if (jsonDataStr.StartsWith("{"))
             {
                 JObject itemJsonData = JObject.Parse(jsonDataStr);
@@ -588,7 +576,7 @@ namespace SolvaRen.KuaiDi
             string orderNumberStr = orderList[0].Split(new char[] { '|' })[0];
             string phone = orderList[0].Split(new char[] { '|' })[1];
             var json = "{\"billCode\":\"" + orderNumberStr + "\",\"mobilePhone\":\"" + phone + "\"}";
-            System.Net.WebProxy proxy = new System.Net.WebProxy(Tool.getConfig("ZTO_PROXY"));
+            WebProxy proxy = new WebProxy(Tool.getConfig("ZTO_PROXY"));
             // 创建一个 HttpClientHandler 并指定代理
             var httpClientHandler = new System.Net.Http.HttpClientHandler
             {
@@ -624,9 +612,7 @@ namespace SolvaRen.KuaiDi
         public void onceSqlAdd(string jsonDataStr, string taskId, string orderNumberStrAndPhone)
         {
             /*读取一波时间*/
-            DateTime dateTime = DateTime.Now;
-            dateTime = dateTime.ToLocalTime();
-            string timeStr = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+            string timeStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string orderNumberStr = orderNumberStrAndPhone.Split(new char[] { '|' })[0];
             string info = "";
             JObject obj = JObject.Parse(jsonDataStr);

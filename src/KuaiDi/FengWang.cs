@@ -35,7 +35,7 @@ namespace SolvaRen.KuaiDi
             byte[] dataBytes = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(digestStr));
             digestStr = System.Convert.ToBase64String(dataBytes);
 
-            HttpWebRequest webRequest = (HttpWebRequest)System.Net.WebRequest.Create(url);
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             WebProxy proxy = new WebProxy("203.0.113.35", 12808);
             webRequest.Proxy = proxy;
             webRequest.Method = "POST";
@@ -46,8 +46,7 @@ namespace SolvaRen.KuaiDi
             webRequest.Headers.Add("format", "json");
             webRequest.Headers.Add("v", "1.0");
 
-            byte[] payload;
-            payload = System.Text.Encoding.UTF8.GetBytes(bizStr);
+            byte[] payload = Encoding.UTF8.GetBytes(bizStr);
             webRequest.ContentLength = payload.Length;
             Stream writer = webRequest.GetRequestStream();
             writer.Write(payload, 0, payload.Length);
@@ -55,9 +54,7 @@ namespace SolvaRen.KuaiDi
 
             using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             using StreamReader sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
-            string resultStr = sr.ReadToEnd();
-
-            return resultStr;
+            return sr.ReadToEnd();
         }
 
         public static void onceSqlAdd(JObject jsonData, string taskId)

@@ -35,17 +35,16 @@ namespace SolvaRen.KuaiDi
             string bizStr = bizContent + key;
             MD5 md5Hash = MD5.Create();
             byte[] dataBytes = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(bizStr));
-            bizStr = System.Convert.ToBase64String(dataBytes);
+            bizStr = Convert.ToBase64String(dataBytes);
 
-            HttpWebRequest webRequest = (HttpWebRequest)System.Net.WebRequest.Create(url);
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             webRequest.Method = "POST";
             webRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
             webRequest.Headers.Add("apiAccount", apiAccount);
             webRequest.Headers.Add("timestamp", Tool.GetTimeStamp(false));
             webRequest.Headers.Add("digest", bizStr); 
 
-            byte[] payload;
-            payload = System.Text.Encoding.UTF8.GetBytes(requestData);
+            byte[] payload = Encoding.UTF8.GetBytes(requestData);
             webRequest.ContentLength = payload.Length;
             Stream writer = webRequest.GetRequestStream();
             writer.Write(payload, 0, payload.Length);
@@ -53,9 +52,7 @@ namespace SolvaRen.KuaiDi
 
             using HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
             using StreamReader sr = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
-            string resultStr = sr.ReadToEnd();
-
-            return resultStr;
+            return sr.ReadToEnd();
         }
 
         public static void onceSqlAdd(JObject jsonData,string taskId)
@@ -64,9 +61,7 @@ namespace SolvaRen.KuaiDi
             foreach (JObject item in jsonData["data"].ToArray())
             {
                 JArray details = item["details"] as JArray;
-                DateTime dt = System.DateTime.Now;
-                dt = dt.ToLocalTime();
-                string checkTime = dt.ToString("yyyy-MM-dd HH:mm:ss");
+                string checkTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 if (details.Count < 1)
                 {
                     sqlStrList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + checkTime + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + item["billCode"].ToString().Trim().Replace("'", "''") + "';");

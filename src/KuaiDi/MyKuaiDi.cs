@@ -43,9 +43,7 @@ namespace SolvaRen.KuaiDi
 
             if (orderListTable.Rows.Count == 0)
             {
-                DateTime dt = System.DateTime.Now;
-                dt = dt.ToLocalTime();
-                string checkTime = dt.ToString("yyyy-MM-dd HH:mm:ss");
+                string checkTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 SQLite.ExecuteSql("UPDATE 'task' SET rate = '100%', complete_time = '" + checkTime + "' WHERE id = " + taskId + ";");
                 Common.runningTaskId.Remove(taskId);
             }
@@ -122,8 +120,7 @@ namespace SolvaRen.KuaiDi
                             allOrderString = allOrderString + ",";
                         }
                     }
-                    List<string> copyTempOrderCountList = new List<string>();
-                    copyTempOrderCountList = orderCountList.Copy<List<string>>();//这里需要克隆一份，因为下面的Thread并不会立刻执行
+                    List<string> copyTempOrderCountList = orderCountList.Copy<List<string>>();//这里需要克隆一份，因为下面的Thread并不会立刻执行
 
                     while (!(threadNumCount < maxThreadNum))
                     {
@@ -135,7 +132,7 @@ namespace SolvaRen.KuaiDi
                     } //等待线程空闲                            
                     threadCountCom(1);
 
-                    System.Threading.ThreadPool.QueueUserWorkItem(delegate (object t)
+                    ThreadPool.QueueUserWorkItem(delegate (object t)
                     {
                         if (isDelete)
                         {
@@ -344,14 +341,12 @@ namespace SolvaRen.KuaiDi
                     }
 
                     int count = int.Parse(SQLite.GetSingle("select count(id) from task_item_" + taskId + " where state = '1'").ToString());
-                    int rateInt = (int)(((float)count / (float)allOrderCount) * 100f);
+                    int rateInt = (int)(((float)count / allOrderCount) * 100f);
 
                     string timeComplete = "查询中";
                     if (rateInt == 100)
                     {
-                        DateTime dt = System.DateTime.Now;
-                        dt = dt.ToLocalTime();
-                        timeComplete = dt.ToString("yyyy-MM-dd HH:mm:ss");
+                        timeComplete = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                         Tool.wuliuReSet(typeStr, taskId);
                     }

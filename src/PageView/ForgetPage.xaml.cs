@@ -27,10 +27,10 @@ namespace SolvaRen.PageView
 
         private void getCodeButton_Click(object sender, RoutedEventArgs e)
         {
-            JObject res = APIUtil.forgetPhoneCode(phoneTextBox.Text.ToString());
+            JObject res = APIUtil.forgetPhoneCode(phoneTextBox.Text);
             if (!(bool)res["success"])
             {
-                MessageBox.Show((res["message"]).ToString(), "提示");
+                MessageBox.Show(res["message"].ToString(), "提示");
                 return;
             }
             // The button stays disabled until the user goes back or finishes a reset, which stops
@@ -42,9 +42,9 @@ namespace SolvaRen.PageView
 
         private void regiterButton_Click(object sender, RoutedEventArgs e)
         {
-            JObject res = APIUtil.forget(codeTextBox.Text.ToString(), phoneTextBox.Text.ToString(),pswTextBox.Password.ToString());
+            JObject res = APIUtil.forget(codeTextBox.Text, phoneTextBox.Text,pswTextBox.Password);
             // The server message is shown for both outcomes, and only success returns to login.
-            MessageBox.Show((res["message"]).ToString(), "提示");
+            MessageBox.Show(res["message"].ToString(), "提示");
             if (!(bool)res["success"])
             {
                 return;

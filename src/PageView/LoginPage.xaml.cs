@@ -90,7 +90,7 @@ namespace SolvaRen.PageView
                 {
                     Dictionary<string, string> BodyData = new Dictionary<string, string>();
                     string PostUrl = Tool.getConfig("ZHUZHUYUN_URL") + "/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
-                    string Postresult = HttpUtil.Post(PostUrl, BodyData, Common.cookie);
+                    HttpUtil.Post(PostUrl, BodyData, Common.cookie);
                 }
                 catch
                 {

@@ -276,19 +276,19 @@ namespace SolvaRen.PageView
                         DataRow dataRow = dt.Rows[i];
                         if (dataRow["company"].ToString().Equals("圆通"))
                         {
-                            MyKuaiDi myKuaiDi = new MyKuaiDi("圆通", dataRow, 1, false);
+                            new MyKuaiDi("圆通", dataRow, 1, false);
                         }
                         else if (dataRow["company"].ToString().Equals("中通"))
                         {
-                            MyKuaiDi myKuaiDi = new MyKuaiDi("中通", dataRow, ZhongTong.onceCount, false);
+                            new MyKuaiDi("中通", dataRow, ZhongTong.onceCount, false);
                         }
                         else if (dataRow["company"].ToString().Equals("申通"))
                         {
-                            MyKuaiDi myKuaiDi = new MyKuaiDi("申通", dataRow, ShenTong.onceCount, false);
+                            new MyKuaiDi("申通", dataRow, ShenTong.onceCount, false);
                         }
                         else if (dataRow["company"].ToString().Equals("极兔"))
                         {
-                            MyKuaiDi myKuaiDi = new MyKuaiDi("极兔", dataRow, JiTu.onceCount, false);
+                            new MyKuaiDi("极兔", dataRow, JiTu.onceCount, false);
                         }
                         else
                         {
@@ -307,7 +307,7 @@ namespace SolvaRen.PageView
                             // while 未开始, else poll progress, and request a speed-up while 未加速.
                             if (APIUtil.AliState().Equals("1") && dataRow["is_vip"].ToString().Equals("0"))
                             {
-                                MyKuaiDi myKuaiDi = new MyKuaiDi(dataRow["company"].ToString(), dataRow, 1, true);
+                                new MyKuaiDi(dataRow["company"].ToString(), dataRow, 1, true);
                             }
                             else
                             {
@@ -431,7 +431,6 @@ namespace SolvaRen.PageView
                 // 创建成功，初始化
                 Console.WriteLine("猪猪云金币接口--任务创建成功，开始更新信息到数据库");
                 Console.WriteLine(createResultStr);
-                string currentTimeStr = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
                 // On success msg carries the task name, because isBackTaskName is yes. Later
                 // progress, speed-up and delete calls send that name. Moving the state to 未加速 is
                 // what sends later passes to newQueryTask instead of creating the task again.
@@ -531,7 +530,7 @@ namespace SolvaRen.PageView
             // with complete_time 进行中. Only exactly "100" goes on to download and import.
             if (jsonObj["jindu"].ToString().Equals("100"))
             {
-                time = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+                time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             }
             else
             {
@@ -558,7 +557,6 @@ namespace SolvaRen.PageView
             {
                 // 第一行是标题，所以跳过
                 IRow dataRow1 = sheet.GetRow(i);
-                string taskId = oneTaskId;
                 // Sheet columns used: 0 tracking number, 1 company, 2 and 3 send and latest times,
                 // 4 to 6 durations converted by Tool.time2hour, 7 record count, 9 state, 10 query
                 // time, 11 latest record.
@@ -591,7 +589,7 @@ namespace SolvaRen.PageView
                                 'new_time_to_now' = '{11}',
                                 'is_star' = '0'
                                 WHERE order_number = '{12}';",
-                oneTaskId, taskId, sqlText(Tool.resetInfoStr(tempCompanyName)), sqlText(tempQueryTime),
+                oneTaskId, oneTaskId, sqlText(Tool.resetInfoStr(tempCompanyName)), sqlText(tempQueryTime),
                 sqlText(tempSendTime), sqlText(tempNewTime), tempCount, sqlText(Tool.resetInfoStr(tempLastWuliu)), sqlText(Tool.resetInfoStr(tempLastState)),
                 sqlText(tempTime_commit), sqlText(tempToNow), sqlText(tempNewByNow), sqlText(Tool.resetInfoStr(orderNumber))));
             }
@@ -798,20 +796,18 @@ namespace SolvaRen.PageView
             }
 
             APIUtil.getUserInfo();
-            JObject reqvip = APIUtil.userInfo;
 
             string tempIsVip = "0";
             // Any plan name other than 普通用户 marks the new task as VIP.
-            if (!reqvip["vipType"]["name"].ToString().Equals("普通用户"))
+            if (!APIUtil.userInfo["vipType"]["name"].ToString().Equals("普通用户"))
             {
                 tempIsVip = "1";
             }
 
-            string userPhoneStr = Common.userPhone;
-            string reTaskId = Tool.md5(userPhoneStr + "_" + Tool.GetTimeStamp(false));
+            string reTaskId = Tool.md5(Common.userPhone + "_" + Tool.GetTimeStamp(false));
 
             // 更新到最新
-            string currentTimeStr = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            string currentTimeStr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             // The new row starts at 0% with complete_time 等待检查 and spaces removed from the
             // numbers. The polling loop picks it up on a later pass.
             SQLite.ExecuteSql(string.Format(@"INSERT INTO 'task'('create_time', 'company_code', 'company', 'count',

@@ -23,7 +23,7 @@ namespace SolvaRen.PageView
 
         private void getCodeButton_Click(object sender, RoutedEventArgs e)
         {
-            JObject registerPhoneCodeRes = APIUtil.registerPhoneCode(phoneTextBox.Text.ToString());
+            JObject registerPhoneCodeRes = APIUtil.registerPhoneCode(phoneTextBox.Text);
             if (!(bool)registerPhoneCodeRes["success"])
             {
                 MessageBox.Show(registerPhoneCodeRes["message"].ToString(), "提示");
@@ -37,7 +37,7 @@ namespace SolvaRen.PageView
 
         private void regiterButton_Click(object sender, RoutedEventArgs e)
         {
-            JObject regiterRes = APIUtil.register(codeTextBox.Text.ToString(), phoneTextBox.Text.ToString(), pswTextBox.Password.ToString());
+            JObject regiterRes = APIUtil.register(codeTextBox.Text, phoneTextBox.Text, pswTextBox.Password);
             MessageBox.Show(regiterRes["message"].ToString(), "提示");
             if (!(bool)regiterRes["success"])
             {

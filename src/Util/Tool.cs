@@ -12,6 +12,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using SolvaRen.API;
 
 namespace SolvaRen.Util
@@ -143,7 +144,7 @@ namespace SolvaRen.Util
             try
             {
                 MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-                byte[] bytValue = System.Text.Encoding.UTF8.GetBytes(str);
+                byte[] bytValue = Encoding.UTF8.GetBytes(str);
                 byte[] bytHash = md5.ComputeHash(bytValue);
                 md5.Clear();
                 string sTemp = "";
@@ -251,8 +252,7 @@ Console.WriteLine(ex.Message);
         /// <returns></returns>
         public static string getConfig(string key)
         {
-            string val = ConfigurationManager.AppSettings[key];
-            return val;
+            return ConfigurationManager.AppSettings[key];
         }
 
         public static void saveConfig(string key, string val)
@@ -278,7 +278,7 @@ Console.WriteLine(ex.Message);
         }
         public static string DefaultWebBrowserFilePath()
         {
-            RegistryKey key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("http\\shell\\open\\command", false);
+            RegistryKey key = Registry.ClassesRoot.OpenSubKey("http\\shell\\open\\command", false);
             string s = key.GetValue("").ToString();
             // A quoted command keeps only the executable path inside the first quotes and drops
             // arguments such as "%1". An unquoted command is returned whole.
@@ -412,8 +412,8 @@ Console.WriteLine(ex.Message);
                     // each remaining line is a separate pattern.
                     re_content = re_content.Replace("\r", "");
                     re_content = re_content.Replace(" ", "");
-                    string[] res = re_content.Split('\n').Select(r => System.Text.RegularExpressions.Regex.Escape(r).Replace("XXX", ".+?")).ToArray();
-                    System.Text.RegularExpressions.Match mc = null;
+                    string[] res = re_content.Split('\n').Select(r => Regex.Escape(r).Replace("XXX", ".+?")).ToArray();
+                    Match mc = null;
                     //把物流信息按“\n\n”分割存为数组
                     string info = dataTable.Rows[i]["info"].ToString();
                     //如果没有物流
@@ -423,7 +423,7 @@ Console.WriteLine(ex.Message);
                     }
                     // Tracking entries are separated by blank lines, and each entry is read as
                     // "time|text".
-                    string[] infoList = System.Text.RegularExpressions.Regex.Split(info, "\\n\\n", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    string[] infoList = Regex.Split(info, "\\n\\n", RegexOptions.IgnoreCase);
 
                     foreach (string imd in infoList)
                     {
@@ -433,7 +433,7 @@ Console.WriteLine(ex.Message);
                             {
                                 continue;
                             }
-                            mc = System.Text.RegularExpressions.Regex.Match(imd, res[k]);
+                            mc = Regex.Match(imd, res[k]);
                             if (mc.Length > 0)
                             {
                                 // Only the signed and collected categories record a sign time and

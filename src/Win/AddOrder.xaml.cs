@@ -209,7 +209,7 @@ namespace SolvaRen.Win
                         // This mark ties the row to this submission: an MD5 of the user's phone
                         // and a timestamp.
                         note = Tool.md5(Common.userPhone + "_" + Tool.GetTimeStamp(false));
-                        string now = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+                        string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                         // The remark and phone have single quotes doubled because they are spliced
                         // into SQL literals. The numbers had their quotes stripped earlier and are
@@ -335,7 +335,7 @@ namespace SolvaRen.Win
                     {
                         string taskName = jo1["taskname"].ToString();
 
-                        System.Console.WriteLine("任务创建成功");
+                        Console.WriteLine("任务创建成功");
                         int taskCount = (int)jo1["dhsl"];
                         this.Dispatcher.Invoke(delegate ()
                         {
@@ -344,7 +344,7 @@ namespace SolvaRen.Win
                                      'rate', 'complete_time', 'pay_info', 'remark', 'mark')
                                     VALUES ('{0}',  '{1}','{2}', '{3}',
                                     {4}, '0%' , '','作废', '{5}', '{6}');",
-                            DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss").Replace("/", "-"),
+                            DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss").Replace("/", "-"),
                             taskName.Replace("'", "''"), companyVal,
                             (company.SelectedItem as ComboBoxItem).Content, taskCount, ps.Text.Replace("'", "''"), note));
                         });

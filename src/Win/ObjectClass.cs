@@ -60,7 +60,7 @@ namespace SolvaRen.Win
                 switch (tab)
                 {
                     // The total for the label comes from the unfiltered query.
-                    case "全部": dt = SQLite.GetDataTable(string.Format("SELECT * FROM task_star ORDER BY id DESC;")); total = dt.Rows.Count; break;
+                    case "全部": dt = SQLite.GetDataTable("SELECT * FROM task_star ORDER BY id DESC;"); total = dt.Rows.Count; break;
                     case "查找":
                         // With an empty key the search tab gets an empty table with no columns.
                         if (!(queryKey.Equals("")))
@@ -224,11 +224,9 @@ namespace SolvaRen.Win
                         return;
                     }
 
-                    string md5t = SolvaRen.Util.Tool.md5(Common.userPhone + "_" + SolvaRen.Util.Tool.GetTimeStamp(false));
+                    string md5t = Tool.md5(Common.userPhone + "_" + Tool.GetTimeStamp(false));
 
-                    DateTime dt = DateTime.Now;
-                    dt = dt.ToLocalTime();
-                    string time = dt.ToString("yyyy-MM-dd HH:mm:ss");
+                    string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
                     // The task starts at rate 0% with complete_time "等待检查", and mark is a hash of
                     // the user phone and the current timestamp.
@@ -256,7 +254,7 @@ namespace SolvaRen.Win
             // This filters the tab that is currently open, in memory, and matches the key as
             // plain text. Searching again while on the search tab narrows the previous
             // results. A reload instead rebuilds the search tab with SQL LIKE on the same key.
-            queryKey = queryText.Text.ToString();
+            queryKey = queryText.Text;
             if (queryKey.Equals(""))
                 viewDtArr[6] = new DataTable();
             else
@@ -409,8 +407,7 @@ namespace SolvaRen.Win
                 dataGridMenu.Visibility = Visibility.Hidden;//如果未选中数据，则屏蔽右键菜单
                 return;
             }
-            string s = drv.Row.ToString();
-            Console.WriteLine(s);
+            Console.WriteLine(drv.Row.ToString());
         }
 
         private void dataGridMenu_Opened(object sender, RoutedEventArgs e)
@@ -592,7 +589,7 @@ namespace SolvaRen.Win
             Hyperlink hyperlink = sender as Hyperlink;
             ProcessStartInfo info = new ProcessStartInfo(hyperlink.NavigateUri.AbsoluteUri);
             info.UseShellExecute = true;
-            System.Diagnostics.Process.Start(info);
+            Process.Start(info);
         }
     }
     /// <summary>

@@ -55,8 +55,7 @@ namespace SolvaRen.Win
 			dataGrid.LoadingRow += new EventHandler<DataGridRowEventArgs>(dataGrid_LoadingRow);
 
 			orderRowInfo = order.Rows[0];
-			var order1 = orderRowInfo;
-			orderInfo.Content = string.Format("公司：{0} |  总单数：{1}  |  查询时间：{2} |  完成查询时间：{3}", order1["company"], order1["count"], order1["create_time"], order1["complete_time"]);
+			orderInfo.Content = string.Format("公司：{0} |  总单数：{1}  |  查询时间：{2} |  完成查询时间：{3}", orderRowInfo["company"], orderRowInfo["count"], orderRowInfo["create_time"], orderRowInfo["complete_time"]);
 		  
 		   
 			// Tests for the column by searching the stored CREATE statement text with LIKE, so any
@@ -362,7 +361,7 @@ namespace SolvaRen.Win
 		//快速查询
 		private void queryOrder(object sender, RoutedEventArgs e)
 		{
-			queryKey = queryText.Text.ToString();
+			queryKey = queryText.Text;
 			// An empty key clears the search tab to a table with no columns, so the grid shows
 			// nothing.
 			if (queryKey.Equals("")) viewDtArr[8] = new DataTable();
@@ -499,7 +498,7 @@ namespace SolvaRen.Win
 					string infoStr = dt.Rows[i]["info"].ToString();
 					// Splits the tracking text into entries on blank lines. Each entry is expected
 					// to look like "time | text".
-					string[] infoArr = System.Text.RegularExpressions.Regex.Split(infoStr, "\\n\\n", RegexOptions.IgnoreCase);
+					string[] infoArr = Regex.Split(infoStr, "\\n\\n", RegexOptions.IgnoreCase);
 					List<string> newinfoArr = new List<string>();
 					foreach (string info in infoArr)
 					{
@@ -514,7 +513,7 @@ namespace SolvaRen.Win
 							if (newinfoArr.Count > 0)
 							{
 								int incValue = newinfoArr.Count - 1;
-								newinfoArr[incValue] = newinfoArr[incValue].ToString() + info;
+								newinfoArr[incValue] = newinfoArr[incValue] + info;
 							}
 						}
 						else
@@ -549,7 +548,7 @@ namespace SolvaRen.Win
 					}
 					else
 					{
-						string[] infoArr = System.Text.RegularExpressions.Regex.Split(jsonInfoStr, "\\n\\n", RegexOptions.IgnoreCase);
+						string[] infoArr = Regex.Split(jsonInfoStr, "\\n\\n", RegexOptions.IgnoreCase);
 						
 						if(infoArr.Length < 2)
 						{
@@ -561,11 +560,11 @@ namespace SolvaRen.Win
 						// fallback, but cuofen_time falls back to 20 minutes when it is missing or
 						// not a number.
 						string cuofen_model = (string)schemeObj["cuofen_model"];
-						int cuofen_count = int.Parse(((string)schemeObj["cuofen_count"]).ToString());
+						int cuofen_count = int.Parse((string)schemeObj["cuofen_count"]);
 						int cuofen_time = 20;
 						try
 						{
-							cuofen_time = int.Parse(((string)schemeObj["cuofen_time"]).ToString());
+							cuofen_time = int.Parse((string)schemeObj["cuofen_time"]);
 						}
 						catch { }
 						// Turns each line of the user pattern into a regex: XXX becomes a lazy
@@ -661,7 +660,7 @@ namespace SolvaRen.Win
 							}
 							else
 							{
-								sqlArr.Add(string.Format(@"UPDATE 'task_item_{0}' SET cuofen_info = null WHERE id = {1};", orderRowInfo["id"], dt.Rows[i]["id"])); ;
+								sqlArr.Add(string.Format(@"UPDATE 'task_item_{0}' SET cuofen_info = null WHERE id = {1};", orderRowInfo["id"], dt.Rows[i]["id"]));
 							}
 						}
 
@@ -700,7 +699,7 @@ namespace SolvaRen.Win
 								// against the whole raw entry j+1, where spaces remain, so spaces
 								// in the pattern become \s. The second pattern is matched against
 								// the space-stripped res2, so spaces are removed from it.
-								if (timeDelay2 >= int.Parse(((string)schemeObj["delay_paisong_time"]).ToString()))
+								if (timeDelay2 >= int.Parse((string)schemeObj["delay_paisong_time"]))
 								{
 									//派送延误
 									string modelq = (string)schemeObj["delay_paisong_1model"];
@@ -745,7 +744,7 @@ namespace SolvaRen.Win
 								// The three-entry transfer check matches both patterns against
 								// space-stripped text (res3 and res2), so spaces are removed from
 								// both patterns.
-								if (timeDelay2 >= int.Parse(((string)schemeObj["delay_zhongzhuan_time"]).ToString()))
+								if (timeDelay2 >= int.Parse((string)schemeObj["delay_zhongzhuan_time"]))
 								{
 									//中转延误
 									string modell = (string)schemeObj["delay_zhongzhuan_1model"];
@@ -785,7 +784,7 @@ namespace SolvaRen.Win
 							}
 							
 							//检查本次两单之间的延误
-							if (timeDelay >= int.Parse(((string)schemeObj["delay_stop_time"]).ToString()))
+							if (timeDelay >= int.Parse((string)schemeObj["delay_stop_time"]))
 							{
 								if (item.IndexOf("暂存") != -1 || item.IndexOf("代收") != -1 || item.IndexOf("签收") != -1 || item2.IndexOf("签收") != -1)
 								{
@@ -798,7 +797,7 @@ namespace SolvaRen.Win
 							{
 								// The two-entry delivery and transfer checks run only for gaps
 								// below the stop threshold, so one gap is reported at most once.
-								if (timeDelay >= int.Parse(((string)schemeObj["delay_paisong_time"]).ToString()))
+								if (timeDelay >= int.Parse((string)schemeObj["delay_paisong_time"]))
 								{
 									//派送延误
 									string modelq = (string)schemeObj["delay_paisong_1model"];
@@ -835,7 +834,7 @@ namespace SolvaRen.Win
 										delayMsg += string.Format("疑似派送延误(物流时间间隔{0}小时，超过您设定的{1}小时)\\\\n\\\\n{2}\\\\n\\\\n{3}", Math.Round(timeDelay, 2), schemeObj["delay_paisong_time"], item2, item);
                                     }
 								}
-								if (timeDelay >= int.Parse(((string)schemeObj["delay_zhongzhuan_time"]).ToString()))
+								if (timeDelay >= int.Parse((string)schemeObj["delay_zhongzhuan_time"]))
 								{
 									//中转延误
 									string modell = (string)schemeObj["delay_zhongzhuan_1model"];
@@ -943,7 +942,7 @@ namespace SolvaRen.Win
 			if (dataGrid.SelectedItem == null) return;
 			DataRow row = (dataGrid.SelectedItem as DataRowView).Row;
 			var order = row["order_number"].ToString();
-			System.Windows.Clipboard.SetDataObject(order);
+			Clipboard.SetDataObject(order);
 			MessageBox.Show("单号 " + order + " 已复制", "提示");
 		}
 
@@ -960,7 +959,7 @@ namespace SolvaRen.Win
 				order += row["order_number"]?.ToString() + "\n";
 			}
 
-			System.Windows.Clipboard.SetDataObject(order);
+			Clipboard.SetDataObject(order);
 			MessageBox.Show(string.Format("当前页单号已复制，共{0}条", dt.Rows.Count), "提示");
 		}
 
@@ -972,7 +971,7 @@ namespace SolvaRen.Win
 			// Copies the task's stored order_text unchanged. The count shown comes from the task
 			// row, not from the grid.
 			string order = orderRowInfo["order_text"].ToString();
-			System.Windows.Clipboard.SetDataObject(order);
+			Clipboard.SetDataObject(order);
 			MessageBox.Show(string.Format("所有单号已复制，共{0}条", orderRowInfo["count"]), "提示");
 		}
 
@@ -1033,8 +1032,7 @@ namespace SolvaRen.Win
 				dataGridMenu.Visibility = Visibility.Collapsed;
 				return;
 			}
-			string DriverID = selectedRecord.Row.ToString();
-			Console.WriteLine(DriverID);
+			Console.WriteLine(selectedRecord.Row.ToString());
 		}
 
 		private void dataGridMenu_Opened(object sender, RoutedEventArgs e)
