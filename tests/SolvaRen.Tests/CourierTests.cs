@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SolvaRen.Tests
 {
-    /// <summary>Job 7: a task as AddOrder stores it, run by MyKuaiDi as MenuPage.queryTaskName starts it.</summary>
+    /// <summary>A task as AddOrder stores it, run by MyKuaiDi as MenuPage.queryTaskName starts it.</summary>
     [Collection("stub")]
     public class CourierTests
     {
@@ -34,7 +34,7 @@ namespace SolvaRen.Tests
         {
             string orderStr = string.Concat(numbers.Select(n => n + "\n"));
             string note = Tool.md5(Common.userPhone + "_" + Tool.GetTimeStamp(false));
-            string now = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             SQLite.ExecuteSql(string.Format(@"INSERT INTO 'task'('create_time', 'company_code', 'company', 'count',
                                      'rate', 'pay_info',
                                     'remark', 'mark','order_text','complete_time','phone_text',

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SolvaRen.Tests
 {
-    /// <summary>The rules in Tool that the courier jobs and the export rest on.</summary>
+    /// <summary>The rules in Tool that the courier queries and the export rest on.</summary>
     [Collection("stub")]
     public class ToolTests
     {
