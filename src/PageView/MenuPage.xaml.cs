@@ -556,24 +556,24 @@ namespace SolvaRen.PageView
             for (int i = 1; i <= sheet.LastRowNum; i++)
             {
                 // 第一行是标题，所以跳过
-                IRow dataRow1 = sheet.GetRow(i);
+                IRow sheetRow = sheet.GetRow(i);
                 // Sheet columns used: 0 tracking number, 1 company, 2 and 3 send and latest times,
                 // 4 to 6 durations converted by Tool.time2hour, 7 record count, 9 state, 10 query
                 // time, 11 latest record.
-                string orderNumber = dataRow1.GetCell(0).ToString();
-                string tempCompanyName = dataRow1.GetCell(1).ToString();
-                string tempQueryTime = dataRow1.GetCell(10).ToString();
-                string tempSendTime = zhuzhuCheck(dataRow1.GetCell(2).ToString());
-                string tempNewTime = zhuzhuCheck(dataRow1.GetCell(3).ToString());
-                string tempLastWuliu = zhuzhuCheck(dataRow1.GetCell(11).ToString());
+                string orderNumber = sheetRow.GetCell(0).ToString();
+                string tempCompanyName = sheetRow.GetCell(1).ToString();
+                string tempQueryTime = sheetRow.GetCell(10).ToString();
+                string tempSendTime = zhuzhuCheck(sheetRow.GetCell(2).ToString());
+                string tempNewTime = zhuzhuCheck(sheetRow.GetCell(3).ToString());
+                string tempLastWuliu = zhuzhuCheck(sheetRow.GetCell(11).ToString());
                 // The state text from column 9 becomes the type column. btn_reload filters on that
                 // column with values such as 无物流, 运输中 and 已签收.
-                string tempLastState = zhuzhuCheck(dataRow1.GetCell(9).ToString());
+                string tempLastState = zhuzhuCheck(sheetRow.GetCell(9).ToString());
 
-                int tempCount = Int32.Parse(dataRow1.GetCell(7).ToString());
-                string tempTime_commit = Tool.time2hour(dataRow1.GetCell(4).ToString());
-                string tempToNow = Tool.time2hour(dataRow1.GetCell(5).ToString());
-                string tempNewByNow = Tool.time2hour(dataRow1.GetCell(6).ToString());
+                int tempCount = Int32.Parse(sheetRow.GetCell(7).ToString());
+                string tempTime_commit = Tool.time2hour(sheetRow.GetCell(4).ToString());
+                string tempToNow = Tool.time2hour(sheetRow.GetCell(5).ToString());
+                string tempNewByNow = Tool.time2hour(sheetRow.GetCell(6).ToString());
 
                 sqlTranStr.Add(string.Format(@"UPDATE 'task_item_{0}' SET 
                                 'task_id' = {1},
