@@ -512,8 +512,8 @@ namespace SolvaRen.Win
 							//不包含符号|的，拼到上一个数组
 							if (newinfoArr.Count > 0)
 							{
-								int incValue = newinfoArr.Count - 1;
-								newinfoArr[incValue] = newinfoArr[incValue] + info;
+								int lastIndex = newinfoArr.Count - 1;
+								newinfoArr[lastIndex] = newinfoArr[lastIndex] + info;
 							}
 						}
 						else
